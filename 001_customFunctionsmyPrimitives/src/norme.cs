@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalviMex.UnitsMeasure;
 using TalviMex.Math;
 using TalviMex.Manager;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
+using Expression = TalviMex.Math.Numeric.Expression;
 
 namespace TalviMexFinancials
 {
