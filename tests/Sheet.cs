@@ -11,6 +11,16 @@ static class Sheet
         PluginManager.Load(Path.GetDirectoryName(new System.Uri(typeof(Sheet).Assembly.CodeBase).LocalPath));
     }
 
+    public static readonly string Examples = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new System.Uri(typeof(Sheet).Assembly.CodeBase).LocalPath), "../../../../examples/Studio"));
+
+    /// <summary>An example worksheet, evaluated.</summary>
+    public static Worksheet Example(string file)
+    {
+        Worksheet sheet = Worksheet.Load(Path.Combine(Examples, file));
+        sheet.Evaluate();
+        return sheet;
+    }
+
     public static Worksheet Open(string body)
     {
         string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");

@@ -10,9 +10,9 @@ using TalviMex.Control;
 using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
+using Expression = TalviMex.Math.Numeric.Expression;
 using SharpVectors;
 using SharpVectors.Dom;
-using SharpVectors.Dom.Events;
 using SharpVectors.Renderers.Forms;
 using SharpVectors.Renderers.Gdi;
 

@@ -7,7 +7,6 @@ using TalviMex.Manager;
 using TalviMex.Math;
 using SharpVectors;
 using SharpVectors.Dom;
-using SharpVectors.Dom.Events;
 using SharpVectors.Dom.Svg;
 using SharpVectors.Renderers.Forms;
 using SharpVectors.Renderers.Gdi;

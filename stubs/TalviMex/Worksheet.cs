@@ -1,9 +1,11 @@
-// Stand-in for the TalviMex Studio host (not part of this project): the worksheet, read from its XML file
-// and evaluated top to bottom with one Store.
+// Stand-in for the TalviMex Studio host (not part of this project): the worksheet, read from and written to
+// its XML file, its regions laid out top to bottom and evaluated in order with one Store.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using System.Xml;
 using TalviMex.Manager;
 using TalviMex.Math;
@@ -11,11 +13,10 @@ using TalviMex.Math;
 namespace TalviMex.Control
 {
     /// <summary>A math region: a definition (name := expr, f(a, b) := expr), an evaluation (expr =) or an expression.</summary>
-    public class MathRegion
+    public class MathRegion : RegionBase
     {
         public string Text;
         public string Result;
-        public string Error;
 
         public MathRegion(string text) { Text = text.Trim(); }
 
@@ -29,8 +30,7 @@ namespace TalviMex.Control
                 Term root = terms[terms.Length - 1];
                 if (root.Text == ":=" && root.ChildCount == 2)
                 {
-                    int pos = 0;
-                    Term[][] parts = Manager.Expression.Split(terms, terms.Length - 1, ref pos);
+                    Term[][] parts = Manager.Expression.Split(terms, terms.Length - 1);
                     Term left = parts[0][parts[0].Length - 1];
                     if (left.Type == TermType.Function)
                         store.AddDefinition(left.Text, parts[1], parts[0].Take(parts[0].Length - 1).ToArray());
@@ -53,13 +53,25 @@ namespace TalviMex.Control
             if (Error != null) return Text + "  Error: " + Error;
             return Result == null ? Text : Text + " " + Result;
         }
+
+        public override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.DrawString(Result == null ? Text : Text + " " + Result, Font, Brushes.Black, e.ClipRectangle.Location);
+        }
+
+        public override RegionBase Clone() { return new MathRegion(Text); }
     }
 
     public class Worksheet
     {
-        public readonly List<object> Regions = new List<object>();
+        public readonly List<RegionBase> Regions = new List<RegionBase>();
         public string FileName = "";
         public bool IsInEvalution;
+        public RegionBase FocusedRegion;
+        /// <summary>Raised when a region asks to be drawn again.</summary>
+        public event EventHandler Changed;
+
+        public static IEnumerable<IPluginCustomRegion> RegionPlugins { get { return PluginManager.Plugins.OfType<IPluginCustomRegion>(); } }
 
         public static Worksheet Load(string path)
         {
@@ -68,23 +80,116 @@ namespace TalviMex.Control
             {
                 reader.MoveToContent();
                 reader.Read();
-                while (reader.MoveToContent() == XmlNodeType.Element)
-                    if (reader.Name == "math")
-                        sheet.Regions.Add(new MathRegion(reader.ReadElementContentAsString()));
+                while (!reader.EOF)
+                {
+                    if (reader.NodeType != XmlNodeType.Element)
+                        reader.Read();
+                    else if (reader.Name == "math")
+                        sheet.Add(new MathRegion(reader.ReadElementContentAsString()));
+                    else if (reader.Name == "region")
+                    {
+                        string tag = reader.GetAttribute("tag");
+                        IPluginCustomRegion plugin = RegionPlugins.FirstOrDefault(p => p.TagName == tag);
+                        if (plugin == null) throw new InvalidDataException("no plug-in handles the region tag \"" + tag + "\"");
+                        RegionBase region = plugin.CreateNew();
+                        sheet.Add(region);
+                        region.FromXml(reader, new FileParsingContext());
+                        reader.Read();
+                    }
                     else reader.Skip();
+                }
             }
             return sheet;
         }
 
+        public void Add(RegionBase region)
+        {
+            region.Parent = this;
+            Regions.Add(region);
+        }
+
+        public static string TagOf(RegionBase region)
+        {
+            IPluginCustomRegion plugin = RegionPlugins.FirstOrDefault(p => p.CreateNew().GetType() == region.GetType());
+            return plugin == null ? null : plugin.TagName;
+        }
+
+        public void Save(string path)
+        {
+            using (XmlTextWriter writer = new XmlTextWriter(path, System.Text.Encoding.UTF8) { Formatting = Formatting.Indented })
+            {
+                writer.WriteStartElement("worksheet");
+                foreach (RegionBase region in Regions)
+                {
+                    if (region is MathRegion)
+                    {
+                        writer.WriteElementString("math", ((MathRegion)region).Text);
+                        continue;
+                    }
+                    writer.WriteStartElement("region");
+                    writer.WriteAttributeString("tag", TagOf(region));
+                    region.ToXml(writer, new FileParsingContext());
+                    writer.WriteEndElement();
+                }
+                writer.WriteEndElement();
+            }
+        }
+
+        /// <summary>Saves .xml itself.</summary>
+        public void SaveAs(string path)
+        {
+            string extension = Path.GetExtension(path).ToLowerInvariant();
+            if (extension != ".xml") throw new NotSupportedException("no plug-in saves " + extension + " files");
+            Save(path);
+        }
+
         public void Evaluate()
         {
+            if (IsInEvalution) return;
             Store store = new Store { FileName = FileName };
             IsInEvalution = true;
             try
             {
-                foreach (MathRegion math in Regions.OfType<MathRegion>()) math.Evaluate(store);
+                foreach (RegionBase region in Regions)
+                {
+                    if (region is MathRegion)
+                    {
+                        ((MathRegion)region).Evaluate(store);
+                        continue;
+                    }
+                    RegionEvaluable evaluable = region as RegionEvaluable;
+                    if (evaluable == null) continue;
+                    evaluable.Error = null;
+                    evaluable.InEvaluation = true;
+                    try
+                    {
+                        evaluable.InitLayout(store);
+                        evaluable.OnEvaluation(store);
+                    }
+                    catch (Exception ex) { evaluable.Error = ex.Message; }
+                    finally { evaluable.InEvaluation = false; }
+                }
             }
             finally { IsInEvalution = false; }
+            OnChanged();
+        }
+
+        internal void OnChanged()
+        {
+            if (Changed != null) Changed(this, EventArgs.Empty);
+        }
+
+        /// <summary>Each region's rectangle, top to bottom, with the lines of its error and status under it.</summary>
+        public Rectangle BoundsOf(RegionBase region)
+        {
+            int y = 10;
+            foreach (RegionBase r in Regions)
+            {
+                Size size = r is MathRegion ? new Size(600, 20) : r.Size;
+                if (r == region) return new Rectangle(new Point(10, y), size);
+                y += size.Height + 8 + (r.Error != null ? 16 : 0) + (r.Status != null ? 16 : 0);
+            }
+            return Rectangle.Empty;
         }
     }
 }
