@@ -33,10 +33,10 @@ public class ImageRegionTests
         Image[] images = sheet.Regions.OfType<Image>().ToArray();
         foreach (Image empty in images.Skip(3))
         {
-            Assert.Null(empty.Error);
+            Assert.Null(empty.ErrorText);
             Assert.Equal(0, Picture(empty).GetPixel(5, 5).A);
         }
-        Assert.All(sheet.Regions.OfType<MathRegion>(), m => Assert.Null(m.Error));
+        Assert.All(sheet.Regions.OfType<MathRegion>(), m => Assert.Null(m.ErrorText));
     }
 
     [Fact]

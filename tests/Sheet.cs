@@ -34,6 +34,6 @@ static class Sheet
         Worksheet sheet = Open(string.Concat(lines.Select(l => "<math>" + System.Security.SecurityElement.Escape(l) + "</math>")));
         sheet.Evaluate();
         MathRegion last = sheet.Regions.OfType<MathRegion>().Last();
-        return last.Error != null ? "Error: " + last.Error : last.Result;
+        return last.ErrorText != null ? "Error: " + last.ErrorText : last.Result;
     }
 }

@@ -5,7 +5,6 @@ using TalviMex.Manager;
 using TalviMex.Math;
 using System.IO;
 using System.Drawing;
-using TalviMex.Resources;
 using System.Threading;
 using TalviMex.Math.Numeric;
 using System.Drawing.Drawing2D;
@@ -79,6 +78,8 @@ namespace TalviMex.Control
         private SnapInfo snapVertical;
         private SnapInfo snapHorizontal;
 
+        private System.Windows.Forms.Timer dblclick = new System.Windows.Forms.Timer { Interval = SystemInformation.DoubleClickTime };
+
         public DrawingCanvas() : base()
         {
             Init();
@@ -109,6 +110,8 @@ namespace TalviMex.Control
 
         private void Init()
         {
+            // The double-click window closes when the timer ticks.
+            dblclick.Tick += delegate { dblclick.Enabled = false; };
             // Starts on layout key 0 with DefaultScale as the unit scale.
             CurrentLayout = new KeyValuePair<long, TNumber>(0, DefaultScale);
             ButtonSize = 30;
@@ -246,20 +249,25 @@ namespace TalviMex.Control
                 {
                     RectangleF rect = CurrentShape.Bounds;
                     rect.Offset(-10, 0);
+                    CurrentShape.Bounds = rect;
                 }
                 else if (value == "RIGHT")
                 {
                     RectangleF rect = CurrentShape.Bounds;
                     rect.Offset(10, 0);
+                    CurrentShape.Bounds = rect;
                 }
                 else if (value == "TOP")
                 {
                     RectangleF rect = CurrentShape.Bounds;
                     rect.Offset(0, -10);
+                    CurrentShape.Bounds = rect;
                 }
                 else if (value == "BOTTOM")
                 {
-                    CurrentShape.Bounds.Offset(0, 10);
+                    RectangleF rect = CurrentShape.Bounds;
+                    rect.Offset(0, 10);
+                    CurrentShape.Bounds = rect;
                 }
             }
             base.OnCommandSend(value);

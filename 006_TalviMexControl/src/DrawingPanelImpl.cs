@@ -7,8 +7,6 @@ using TalviMex.Math.Symbolic;
 using TalviMex.Math.Numeric;
 using TalviMex.Math;
 using System.Xml;
-using TalviMex.Controls;
-using IOM = TalviMex.Manager.InputOutputManager;
 using netDxf;
 using netDxf.Header;
 using netDxf.Tables;

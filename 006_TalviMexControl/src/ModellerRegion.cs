@@ -62,6 +62,11 @@ namespace TalviMex.Control
         #endregion
 
         #region Methods
+        public DrawingCanvas GetCanvas()
+        {
+            return canv;
+        }
+
         private void GetPossibleItemsLists(Store store)
         {
             // A missing XML attribute yields null, so null is normalized to empty here.

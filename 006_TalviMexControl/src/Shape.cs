@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using TalviMex.Manager;
+using TalviMex.Math;
 using TalviMex.Math.Numeric;
 using System.Drawing;
 using TalviMex.Math.Symbolic;
-using IOM = TalviMex.Manager.InputOutputManager;
 using System.Windows.Forms.VisualStyles;
-using TalviMex.Manager.Parser;
-using TalviMex.Math.ParserConverter;
 using System.Windows.Forms;
 
 namespace TalviMex.Control

@@ -3,8 +3,6 @@ using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
 using TalviMex.Math.Symbolic;
-using TalviMex.Math.Solving;
-using TalviMex.Math.Matrix;
 
 namespace TalviMex.Control
 {

@@ -1,7 +1,6 @@
 using TalviMex.Manager;
 using TalviMex.Math.Numeric;
 using TalviMex.Math.Symbolic;
-using IOM = TalviMex.Manager.InputOutputManager;
 
 namespace TalviMex.Control
 {

@@ -1,5 +1,4 @@
 using System;
-using TalviMex.Model;
 
 namespace TalviMex.Control
 {

@@ -24,10 +24,10 @@ static class Program
         Worksheet sheet = Worksheet.Load(args[0]);
         sheet.Evaluate();
         foreach (RegionBase region in sheet.Regions)
-            if (region is MathRegion && (((MathRegion)region).Result != null || region.Error != null))
+            if (region is MathRegion && (((MathRegion)region).Result != null || region.ErrorText != null))
                 Console.WriteLine(region);
-            else if (!(region is MathRegion) && region.Error != null)
-                Console.WriteLine(Worksheet.TagOf(region) + " region " + ((RegionEvaluable)region).Input + "  Error: " + region.Error);
+            else if (!(region is MathRegion) && !string.IsNullOrEmpty(region.ErrorText))
+                Console.WriteLine(Worksheet.TagOf(region) + " region " + ((RegionEvaluable)region).Input + "  Error: " + region.ErrorText);
         int save = Array.IndexOf(args, "--save");
         if (save >= 0 && save + 1 < args.Length)
         {

@@ -29,6 +29,8 @@ namespace TalviMex.Manager
             ChildCount = childCount;
         }
 
+        public Term(Term term) : this(term.Text, term.Type, term.ChildCount) { }
+
         public override string ToString() { return Text; }
     }
 
@@ -61,7 +63,9 @@ namespace TalviMex.Manager
         public string Name;
         public Version Version;
         public Guid Guid;
+        public string FileName;
         public AssemblyInfo(string name, Version version, Guid guid) { Name = name; Version = version; Guid = guid; }
+        public AssemblyInfo(string name, string fileName) { Name = name; FileName = fileName; }
     }
 
     public interface IPlugin : IDisposable
@@ -97,9 +101,20 @@ namespace TalviMex.Manager
         public EvaluationException(Errors error, string detail) : base(detail == null ? error.ToString() : error + ": " + detail) { Error = error; }
     }
 
+    public class RegionException : Exception
+    {
+        public RegionException(Errors error, int index, Term term) : base(term == null ? error.ToString() : error + ": " + term.Text) { }
+    }
+
     public static class GlobalParams
     {
-        public static char DecimalSymbol = '.';
+        public static char DecimalSymbol = '.', DecimalSymbolStandard = '.', ArgumentsSeparator = ',', ArgumentsSeparatorStandard = ',';
+        public static char DecimalSymbolSystem { get { return CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0]; } }
+        public static readonly System.Collections.Generic.Dictionary<int, string> StringsGUI = new System.Collections.Generic.Dictionary<int, string> { { 76, "Export to DXF" } };
+        public static bool IsShiftKeyPressed { get { return (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0; } }
+
+        /// <summary>The colour of a name such as "red" (quoted or not).</summary>
+        public static System.Drawing.Color GetColorByName(string name) { return System.Drawing.Color.FromName(name.Trim('"')); }
         public static string CurLang3Letter = "ENG";
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
     }

@@ -84,6 +84,15 @@ namespace TalviMex.Manager
             return n.ToTerms();
         }
 
+        /// <summary>Parses text written with the standard decimal symbol and argument separator.</summary>
+        public static Term[] ToTermsStandard(string text) { return ToTerms(text); }
+
+        /// <summary>The text with the decimal symbol and the argument separator replaced by the standard ones.</summary>
+        public static string CorrectExpressionString(string text, char decimalSymbol, char decimalStandard, char separator, char separatorStandard)
+        {
+            return text.Replace(separator, separatorStandard).Replace(decimalSymbol, decimalStandard);
+        }
+
         public static string ToString(Term[] terms)
         {
             return Write(Node.Parse(terms));

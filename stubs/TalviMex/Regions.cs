@@ -75,7 +75,7 @@ namespace TalviMex.Control
         public ElementPosition DescriptionPosition;
         public Font Font = new Font(FontFamily.GenericSansSerif, 9f);
         /// <summary>The error shown under the region, and its status line.</summary>
-        public string Error, Status;
+        public string ErrorText, Status;
 
         protected RegionBase() { }
         protected RegionBase(RegionBase region) { Size = region.Size; DescriptionPosition = region.DescriptionPosition; }
@@ -87,6 +87,12 @@ namespace TalviMex.Control
         public void Invalidate()
         {
             if (Sheet != null) Sheet.OnChanged();
+        }
+
+        /// <summary>Clicks the context-menu button of that name of this region.</summary>
+        public void ClickMenuButton(string name)
+        {
+            if (Sheet != null) Sheet.ClickMenuButton(Owner ?? this, name);
         }
 
         public void ChangeStatus(string text)
@@ -132,7 +138,7 @@ namespace TalviMex.Control
         public void ShowError(Exception ex, int index, Term term)
         {
             if (Owner != null) { ((RegionEvaluable)Owner).ShowError(ex, index, term); return; }
-            Error = ex.Message;
+            ErrorText = ex.Message;
             Invalidate();
         }
 

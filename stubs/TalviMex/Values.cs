@@ -8,10 +8,18 @@ using TalviMex.Math.Symbolic;
 
 namespace TalviMex.Math.Numeric
 {
+    public enum FractionsType { Decimal, Improper }
+
     public abstract class BaseEntry
     {
         public MItem Units = Constants.One;
         public abstract double ToDouble();
+
+        /// <summary>The value as text with its units, to the given significant digits.</summary>
+        public string ToString(int decimals, int digits, FractionsType fractions, bool exponent)
+        {
+            return Converter.ToString(ToTerms());
+        }
 
         /// <summary>The value as postfix terms; matrices and systems end in Function terms.</summary>
         public Term[] ToTerms() { return ToTerms(TermType.Function); }
@@ -40,6 +48,12 @@ namespace TalviMex.Math.Numeric
             if (Units == Constants.One) return new[] { value };
             return new[] { value }.Concat(Units.ToTerms()).Concat(new[] { new Term("*", TermType.Operator, 2) }).ToArray();
         }
+    }
+
+    /// <summary>A fraction; evaluation here gives decimal numbers only.</summary>
+    public class TFraction : TDouble
+    {
+        public TFraction(double d, MItem units) : base(d, units) { }
     }
 
     public class TMatrix : BaseEntry
@@ -82,6 +96,7 @@ namespace TalviMex.Math.Numeric
         public TNumber() : this(1) { }
         public TNumber(double value) : this(new TDouble(value, Constants.One)) { }
         public TNumber(BaseEntry obj) { this.obj = obj; }
+        public TNumber(double numerator, double denominator) : this(numerator / denominator) { }
 
         /// <summary>The number of rows (1 for a single value).</summary>
         public TNumber Rows()
@@ -90,8 +105,9 @@ namespace TalviMex.Math.Numeric
             return new TNumber(m == null ? 1 : m.unit.GetLength(0));
         }
 
-        public static explicit operator TNumber(double d) { return new TNumber(d); }
-        public static explicit operator TNumber(float f) { return new TNumber(f); }
+        public static implicit operator TNumber(double d) { return new TNumber(d); }
+        public static bool operator ==(TNumber a, double b) { return !ReferenceEquals(a, null) && a.obj is TDouble && !((TDouble)a.obj).isText && ((TDouble)a.obj).D == b; }
+        public static bool operator !=(TNumber a, double b) { return !(a == b); }
         public static explicit operator double(TNumber n) { return n.obj.ToDouble(); }
         public static explicit operator TMatrix(TNumber n)
         {

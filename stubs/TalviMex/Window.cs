@@ -17,12 +17,6 @@ namespace TalviMex.Control
         bool resizing;
         /// <summary>Asks for a new region's input; a test may answer in its place.</summary>
         public Func<string> AskInput = () => Prompt("Input of the new region (a variable name):");
-        /// <summary>Asks for the path of a context-menu button that saves; a test may answer in its place.</summary>
-        public Func<string, string> AskSavePath = filter =>
-        {
-            using (SaveFileDialog dialog = new SaveFileDialog { Filter = filter })
-                return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
-        };
 
         public WorksheetView(Worksheet sheet)
         {
@@ -53,9 +47,9 @@ namespace TalviMex.Control
                 if (!(region is MathRegion))
                     e.Graphics.DrawRectangle(region == Sheet.FocusedRegion ? Pens.Blue : Pens.LightGray, r.X - 1, r.Y - 1, r.Width + 1, r.Height + 1);
                 int y = r.Bottom + 2;
-                foreach (string line in new[] { region.Error, region.Status }.Where(l => l != null))
+                foreach (string line in new[] { region.ErrorText, region.Status }.Where(l => !string.IsNullOrEmpty(l)))
                 {
-                    e.Graphics.DrawString(line, Font, line == region.Error ? Brushes.Red : Brushes.DarkGreen, r.X, y);
+                    e.Graphics.DrawString(line, Font, line == region.ErrorText ? Brushes.Red : Brushes.DarkGreen, r.X, y);
                     y += 16;
                 }
             }
@@ -127,20 +121,10 @@ namespace TalviMex.Control
         protected override void OnMouseWheel(MouseEventArgs e) { WheelAt(e); }
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData) { return Command(keyData) || base.ProcessCmdKey(ref msg, keyData); }
 
-        MenuButton[] ContextButtons(RegionBase region)
-        {
-            string tag = Worksheet.TagOf(region);
-            IPluginCustomRegion plugin = Worksheet.RegionPlugins.FirstOrDefault(p => p.TagName == tag);
-            if (plugin == null) return new MenuButton[0];
-            MenuContext context = new MenuContext();
-            context.CurrentRegions.Add(region);
-            return plugin.GetContextMenuItems(context);
-        }
-
         void ShowContextMenu(RegionBase region, Point at)
         {
             ContextMenuStrip menu = new ContextMenuStrip();
-            foreach (MenuButton b in ContextButtons(region)) menu.Items.Add(MenuItem(b, region));
+            foreach (MenuButton b in Sheet.ContextButtons(region)) menu.Items.Add(MenuItem(b, region));
             menu.Show(this, at);
         }
 
@@ -149,30 +133,8 @@ namespace TalviMex.Control
             if (button.Text == "-") return new ToolStripSeparator();
             ToolStripMenuItem item = new ToolStripMenuItem(button.Text) { Checked = button.Checked };
             foreach (MenuButton child in button.Children) item.DropDownItems.Add(MenuItem(child, region));
-            if (button.Action != null) item.Click += (s, e) => Click(button, region);
+            if (button.Action != null) item.Click += (s, e) => { Sheet.Click(button, region); Invalidate(); };
             return item;
-        }
-
-        void Click(MenuButton button, RegionBase region)
-        {
-            MenuButtonArgs args = new MenuButtonArgs { CurrentRegion = region, MenuButton = button };
-            if (button.SaveFileFilter != null && (args.DialogPath = AskSavePath(button.SaveFileFilter)) == null) return;
-            button.Action(args);
-            Invalidate();
-        }
-
-        /// <summary>Clicks the context-menu button of that name (or caption) of the region.</summary>
-        public bool ClickMenuButton(RegionBase region, string name)
-        {
-            MenuButton button = Flatten(ContextButtons(region)).FirstOrDefault(b => b.Action != null && (b.Name == name || b.Text == name));
-            if (button == null) return false;
-            Click(button, region);
-            return true;
-        }
-
-        static System.Collections.Generic.IEnumerable<MenuButton> Flatten(MenuButton[] buttons)
-        {
-            return buttons.SelectMany(b => new[] { b }.Concat(Flatten(b.Children.ToArray())));
         }
 
         /// <summary>An Insert menu item: once its action has set CurrentRegion, the new region asks for its input.</summary>
@@ -180,7 +142,7 @@ namespace TalviMex.Control
         {
             MenuButtonArgs args = new MenuButtonArgs { MenuButton = button };
             button.Action(args);
-            RegionEvaluable region = args.CurrentRegion as RegionEvaluable;
+            RegionEvaluable region = Worksheet.Created(Worksheet.RegionPlugins.First(p => p.MenuItems.Contains(button)), args.CurrentRegion) as RegionEvaluable;
             if (region == null) return null;
             Sheet.Add(region);
             string input = AskInput();

@@ -22,7 +22,7 @@ namespace TalviMex.Control
 
         public void Evaluate(Store store)
         {
-            Result = Error = null;
+            Result = ErrorText = null;
             try
             {
                 bool evaluation = Text.EndsWith("=") && !Text.EndsWith(":=");
@@ -43,14 +43,14 @@ namespace TalviMex.Control
             }
             catch (Exception ex)
             {
-                Error = ex.Message;
+                ErrorText = ex.Message;
             }
         }
 
         /// <summary>What the worksheet shows: the evaluation with its value, or the error.</summary>
         public override string ToString()
         {
-            if (Error != null) return Text + "  Error: " + Error;
+            if (ErrorText != null) return Text + "  Error: " + ErrorText;
             return Result == null ? Text : Text + " " + Result;
         }
 
@@ -68,6 +68,12 @@ namespace TalviMex.Control
         public string FileName = "";
         public bool IsInEvalution;
         public RegionBase FocusedRegion;
+        /// <summary>Asks for the path of a context-menu button that saves; a test may answer in its place.</summary>
+        public Func<string, string> AskSavePath = filter =>
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog { Filter = filter })
+                return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
+        };
         /// <summary>Raised when a region asks to be drawn again.</summary>
         public event EventHandler Changed;
 
@@ -91,7 +97,7 @@ namespace TalviMex.Control
                         string tag = reader.GetAttribute("tag");
                         IPluginCustomRegion plugin = RegionPlugins.FirstOrDefault(p => p.TagName == tag);
                         if (plugin == null) throw new InvalidDataException("no plug-in handles the region tag \"" + tag + "\"");
-                        RegionBase region = plugin.CreateNew();
+                        RegionBase region = Create(plugin);
                         sheet.Add(region);
                         region.FromXml(reader, new FileParsingContext());
                         reader.Read();
@@ -108,10 +114,21 @@ namespace TalviMex.Control
             Regions.Add(region);
         }
 
+        static readonly Dictionary<Type, string> tags = new Dictionary<Type, string>();
+
+        /// <summary>Notes which plug-in's tag a region of this type is written with.</summary>
+        public static RegionBase Created(IPluginCustomRegion plugin, RegionBase region)
+        {
+            if (region != null) tags[region.GetType()] = plugin.TagName;
+            return region;
+        }
+
+        static RegionBase Create(IPluginCustomRegion plugin) { return Created(plugin, plugin.CreateNew()); }
+
         public static string TagOf(RegionBase region)
         {
-            IPluginCustomRegion plugin = RegionPlugins.FirstOrDefault(p => p.CreateNew().GetType() == region.GetType());
-            return plugin == null ? null : plugin.TagName;
+            string tag;
+            return tags.TryGetValue(region.GetType(), out tag) ? tag : null;
         }
 
         public void Save(string path)
@@ -143,6 +160,39 @@ namespace TalviMex.Control
             Save(path);
         }
 
+        /// <summary>The context menu of the region, from its plug-in.</summary>
+        public MenuButton[] ContextButtons(RegionBase region)
+        {
+            string tag = TagOf(region);
+            IPluginCustomRegion plugin = RegionPlugins.FirstOrDefault(p => p.TagName == tag);
+            if (plugin == null) return new MenuButton[0];
+            MenuContext context = new MenuContext();
+            context.CurrentRegions.Add(region);
+            return plugin.GetContextMenuItems(context);
+        }
+
+        /// <summary>Clicks a context-menu button of the region; one with a SaveFileFilter asks for the path first.</summary>
+        public void Click(MenuButton button, RegionBase region)
+        {
+            MenuButtonArgs args = new MenuButtonArgs { CurrentRegion = region, MenuButton = button };
+            if (button.SaveFileFilter != null && (args.DialogPath = AskSavePath(button.SaveFileFilter)) == null) return;
+            button.Action(args);
+        }
+
+        /// <summary>Clicks the context-menu button of that name (or caption) of the region.</summary>
+        public bool ClickMenuButton(RegionBase region, string name)
+        {
+            MenuButton button = Flatten(ContextButtons(region)).FirstOrDefault(b => b.Action != null && (b.Name == name || b.Text == name));
+            if (button == null) return false;
+            Click(button, region);
+            return true;
+        }
+
+        static IEnumerable<MenuButton> Flatten(IEnumerable<MenuButton> buttons)
+        {
+            return buttons.SelectMany(b => new[] { b }.Concat(Flatten(b.Children)));
+        }
+
         public void Evaluate()
         {
             if (IsInEvalution) return;
@@ -159,14 +209,14 @@ namespace TalviMex.Control
                     }
                     RegionEvaluable evaluable = region as RegionEvaluable;
                     if (evaluable == null) continue;
-                    evaluable.Error = null;
+                    evaluable.ErrorText = null;
                     evaluable.InEvaluation = true;
                     try
                     {
                         evaluable.InitLayout(store);
                         evaluable.OnEvaluation(store);
                     }
-                    catch (Exception ex) { evaluable.Error = ex.Message; }
+                    catch (Exception ex) { evaluable.ErrorText = ex.Message; }
                     finally { evaluable.InEvaluation = false; }
                 }
             }
@@ -187,7 +237,7 @@ namespace TalviMex.Control
             {
                 Size size = r is MathRegion ? new Size(600, 20) : r.Size;
                 if (r == region) return new Rectangle(new Point(10, y), size);
-                y += size.Height + 8 + (r.Error != null ? 16 : 0) + (r.Status != null ? 16 : 0);
+                y += size.Height + 8 + (string.IsNullOrEmpty(r.ErrorText) ? 0 : 16) + (string.IsNullOrEmpty(r.Status) ? 0 : 16);
             }
             return Rectangle.Empty;
         }
