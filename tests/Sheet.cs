@@ -3,6 +3,8 @@ using System.Linq;
 using TalviMex;
 using TalviMex.Control;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>A worksheet evaluated by the host with the plug-ins loaded from beside the tests, as Studio loads them.</summary>
 static class Sheet
 {

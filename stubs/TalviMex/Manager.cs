@@ -111,7 +111,8 @@ namespace TalviMex.Manager
         public static char DecimalSymbol = '.', DecimalSymbolStandard = '.', ArgumentsSeparator = ',', ArgumentsSeparatorStandard = ',';
         public static char DecimalSymbolSystem { get { return CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0]; } }
         public static readonly System.Collections.Generic.Dictionary<int, string> StringsGUI = new System.Collections.Generic.Dictionary<int, string> { { 76, "Export to DXF" } };
-        public static bool IsShiftKeyPressed { get { return (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0; } }
+        /// <summary>Set by the worksheet window from the keyboard.</summary>
+        public static bool IsShiftKeyPressed;
 
         /// <summary>The colour of a name such as "red" (quoted or not).</summary>
         public static System.Drawing.Color GetColorByName(string name) { return System.Drawing.Color.FromName(name.Trim('"')); }

@@ -5,6 +5,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using TalviMex.Manager;
 
 namespace TalviMex.Control
 {
@@ -101,7 +102,7 @@ namespace TalviMex.Control
         public void WheelAt(MouseEventArgs e)
         {
             RegionBase region = Sheet.FocusedRegion;
-            if (region != null && region.OnMouseWheel(Relative(e, Sheet.BoundsOf(region).Location), e.Delta)) Invalidate();
+            if (region != null && region.OnMouseWheel(Relative(e, Sheet.BoundsOf(region).Location), e.Delta / 40)) Invalidate();
         }
 
         /// <summary>Delete and Backspace go to the focused region as "DELETE", the arrows as "LEFT", "RIGHT", "TOP", "BOTTOM".</summary>
@@ -116,7 +117,11 @@ namespace TalviMex.Control
         }
 
         protected override void OnMouseDown(MouseEventArgs e) { Focus(); MouseDownAt(e); }
-        protected override void OnMouseMove(MouseEventArgs e) { MouseMoveAt(e); }
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            GlobalParams.IsShiftKeyPressed = (ModifierKeys & Keys.Shift) != 0;
+            MouseMoveAt(e);
+        }
         protected override void OnMouseUp(MouseEventArgs e) { MouseUpAt(e); }
         protected override void OnMouseWheel(MouseEventArgs e) { WheelAt(e); }
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData) { return Command(keyData) || base.ProcessCmdKey(ref msg, keyData); }
