@@ -179,18 +179,18 @@ namespace TalviMex.Control
             button.Action(args);
         }
 
-        /// <summary>Clicks the context-menu button of that name (or caption) of the region.</summary>
+        /// <summary>Clicks the context-menu button of that name, or of that path of captions ("Dependent layout/L"), of the region.</summary>
         public bool ClickMenuButton(RegionBase region, string name)
         {
-            MenuButton button = Flatten(ContextButtons(region)).FirstOrDefault(b => b.Action != null && (b.Name == name || b.Text == name));
+            MenuButton button = Flatten(ContextButtons(region), "").Where(b => b.Value.Action != null && (b.Value.Name == name || b.Key == name)).Select(b => b.Value).FirstOrDefault();
             if (button == null) return false;
             Click(button, region);
             return true;
         }
 
-        static IEnumerable<MenuButton> Flatten(IEnumerable<MenuButton> buttons)
+        static IEnumerable<KeyValuePair<string, MenuButton>> Flatten(IEnumerable<MenuButton> buttons, string path)
         {
-            return buttons.SelectMany(b => new[] { b }.Concat(Flatten(b.Children)));
+            return buttons.SelectMany(b => new[] { new KeyValuePair<string, MenuButton>(path + b.Text, b) }.Concat(Flatten(b.Children, path + b.Text + "/")));
         }
 
         public void Evaluate()
