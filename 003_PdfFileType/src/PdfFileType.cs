@@ -91,7 +91,9 @@ namespace PdfFileType
                     {
                         // The bitmap is stretched to the full PDF page, margins included, since
                         // its margins were drawn into it.
-                        gfx.DrawImage(XImage.FromGdiPlusImage(image), new RectangleF(0.0f, 0.0f, (float)page.Width, (float)page.Height));
+                        MemoryStream png = new MemoryStream();
+                        image.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                        gfx.DrawImage(XImage.FromStream(png), new XRect(0.0, 0.0, page.Width.Point, page.Height.Point));
                     }
                 }
             }

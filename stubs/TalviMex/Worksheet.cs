@@ -152,12 +152,21 @@ namespace TalviMex.Control
             }
         }
 
-        /// <summary>Saves .xml itself.</summary>
+        /// <summary>Saves .xml itself, any other extension through the file-type plug-in that saves it.</summary>
         public void SaveAs(string path)
         {
             string extension = Path.GetExtension(path).ToLowerInvariant();
-            if (extension != ".xml") throw new NotSupportedException("no plug-in saves " + extension + " files");
-            Save(path);
+            if (extension == ".xml")
+            {
+                Save(path);
+                return;
+            }
+            FileContext context = new FileContext { Extension = extension, FileName = Path.GetFullPath(path) };
+            foreach (IPluginSaveFileTypes plugin in PluginManager.Plugins.OfType<IPluginSaveFileTypes>())
+                if (plugin.FileTypesHandled.Any(t => t.Behavior == FileBehavior.Save && t.Extensions.Contains(extension)))
+                    using (FileStream stream = File.Create(path))
+                        if (plugin.SaveFileType(stream, new RegionsEnumerator(this), context)) return;
+            throw new NotSupportedException("no plug-in saves " + extension + " files");
         }
 
         /// <summary>The context menu of the region, from its plug-in.</summary>
