@@ -47,6 +47,8 @@ namespace TalviMex.Control
                 e.Graphics.ResetClip();
                 if (!(region is MathRegion))
                     e.Graphics.DrawRectangle(region == Sheet.FocusedRegion ? Pens.Blue : Pens.LightGray, r.X - 1, r.Y - 1, r.Width + 1, r.Height + 1);
+                if (region is IHolder)
+                    e.Graphics.FillRectangle(Brushes.Gray, r.X + ((IHolder)region).Grip.X + 2, r.Y + ((IHolder)region).Grip.Y + 2, 4, 4);
                 int y = r.Bottom + 2;
                 foreach (string line in new[] { region.ErrorText, region.Status }.Where(l => !string.IsNullOrEmpty(l)))
                 {
