@@ -265,9 +265,7 @@ namespace TalviMex.Control
                 }
                 else if (value == "BOTTOM")
                 {
-                    RectangleF rect = CurrentShape.Bounds;
-                    rect.Offset(0, 10);
-                    CurrentShape.Bounds = rect;
+                    CurrentShape.Bounds = new RectangleF(CurrentShape.Bounds.Location + new SizeF(0, 10), CurrentShape.Bounds.Size);
                 }
             }
             base.OnCommandSend(value);
