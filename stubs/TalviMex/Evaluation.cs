@@ -47,11 +47,6 @@ namespace TalviMex
             }
             return null;
         }
-
-        internal static bool Handles(Term root)
-        {
-            return Plugins.OfType<IPluginHandleEvaluation>().Any(p => p.TermsHandled.Any(i => i.Text == root.Text && i.Arguments.Length == root.ChildCount));
-        }
     }
 }
 

@@ -31,7 +31,6 @@ namespace TalviMex.Manager
 
         public Term(Term term) : this(term.Text, term.Type, term.ChildCount) { }
 
-        public override string ToString() { return Text; }
     }
 
     public class ArgumentInfo
@@ -96,9 +95,8 @@ namespace TalviMex.Manager
 
     public class EvaluationException : Exception
     {
-        public Errors Error;
         public EvaluationException(Errors error) : this(error, null) { }
-        public EvaluationException(Errors error, string detail) : base(detail == null ? error.ToString() : error + ": " + detail) { Error = error; }
+        public EvaluationException(Errors error, string detail) : base(detail == null ? error.ToString() : error + ": " + detail) { }
     }
 
     public class RegionException : Exception
@@ -117,7 +115,6 @@ namespace TalviMex.Manager
         /// <summary>The colour of a name such as "red" (quoted or not).</summary>
         public static System.Drawing.Color GetColorByName(string name) { return System.Drawing.Color.FromName(name.Trim('"')); }
         public static string CurLang3Letter = "ENG";
-        public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
     }
 
     public static class MathMethods

@@ -108,7 +108,6 @@ namespace TalviMex.Math.Numeric
         public static implicit operator TNumber(double d) { return new TNumber(d); }
         public static bool operator ==(TNumber a, double b) { return !ReferenceEquals(a, null) && a.obj is TDouble && !((TDouble)a.obj).isText && ((TDouble)a.obj).D == b; }
         public static bool operator !=(TNumber a, double b) { return !(a == b); }
-        public static explicit operator double(TNumber n) { return n.obj.ToDouble(); }
         public static explicit operator TMatrix(TNumber n)
         {
             if (n.obj is TMatrix) return (TMatrix)n.obj;
