@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using TalviMex.Control;
 using Xunit;
 
@@ -109,5 +110,27 @@ public class LayoutTests
         Assert.Equal(1, placed.LayoutId);
         string m = sheet.Regions.OfType<MathRegion>().Last().Result;
         Assert.Equal("mat(1, 40, -20, 80, 20, 1, 1, " + placed.UniqueId + ", 0, 0, 1, 10)", m);
+    }
+
+    [Fact]
+    public void CtrlVPastesACopyOfTheModellerWhoseShapesMoveOnTheirOwn()
+    {
+        WorksheetView view = new WorksheetView(sheet);
+        System.Drawing.Point at = sheet.BoundsOf(region).Location;
+        view.MouseDownAt(new MouseEventArgs(MouseButtons.Left, 1, at.X + 150, at.Y + 10, 0));
+        view.MouseUpAt(new MouseEventArgs(MouseButtons.Left, 1, at.X + 150, at.Y + 10, 0));
+        Assert.False(view.Command(Keys.Control | Keys.V));
+        Assert.True(view.Command(Keys.Control | Keys.C));
+        Assert.True(view.Command(Keys.Control | Keys.V));
+        DrawingCanvas copy = ((ModellerRegion)sheet.FocusedRegion).GetCanvas();
+        Assert.Same(sheet.FocusedRegion, sheet.Regions.Last());
+        Assert.Equal(Canvas.Primitives.Select(p => p.Bounds), copy.Primitives.Select(p => p.Bounds));
+        Assert.Equal(Canvas.Templates.Select(t => t.Shape.Name), copy.Templates.Select(t => t.Shape.Name));
+        at = sheet.BoundsOf(sheet.FocusedRegion).Location;
+        view.MouseDownAt(new MouseEventArgs(MouseButtons.Left, 1, at.X + 46, at.Y + 56, 0));
+        view.MouseMoveAt(new MouseEventArgs(MouseButtons.Left, 0, at.X + 96, at.Y + 106, 0));
+        view.MouseUpAt(new MouseEventArgs(MouseButtons.Left, 1, at.X + 96, at.Y + 106, 0));
+        Assert.NotEqual(-60, copy.Primitives[0].Bounds.X);
+        Assert.Equal(-60, Canvas.Primitives[0].Bounds.X);
     }
 }

@@ -117,7 +117,6 @@ namespace TalviMex.Math
             return new Node(t, args);
         }
 
-        /// <summary>Preprocessing, then every part that can be computed becomes its value (matrices end in Operator terms).</summary>
         /// <summary>Preprocessing, then every part that can be computed becomes its value (matrices end in Operator terms);
         /// a part whose operands are all values and that can't be computed is an error.</summary>
         public static Term[] SymbolicCalculation(Term[] terms, ref Store store)

@@ -12,7 +12,7 @@ namespace TalviMex.Control
     public class WorksheetView : UserControl
     {
         public readonly Worksheet Sheet;
-        RegionBase pressed;
+        RegionBase pressed, copied;
         Point gripStart;
         Size sizeStart;
         bool resizing;
@@ -107,9 +107,17 @@ namespace TalviMex.Control
             if (region != null && region.OnMouseWheel(Relative(e, Sheet.BoundsOf(region).Location), e.Delta / 40)) Invalidate();
         }
 
-        /// <summary>Delete and Backspace go to the focused region as "DELETE", the arrows as "LEFT", "RIGHT", "TOP", "BOTTOM".</summary>
+        /// <summary>Delete and Backspace go to the focused region as "DELETE", the arrows as "LEFT", "RIGHT", "TOP", "BOTTOM";
+        /// Ctrl+C remembers the focused region, Ctrl+V adds its clone at the end of the sheet.</summary>
         public bool Command(Keys key)
         {
+            if (key == (Keys.Control | Keys.C)) return (copied = Sheet.FocusedRegion) != null;
+            if (key == (Keys.Control | Keys.V) && copied != null)
+            {
+                Sheet.Add(Sheet.FocusedRegion = copied.Clone());
+                Sheet.Evaluate();
+                return true;
+            }
             string command = key == Keys.Delete || key == Keys.Back ? "DELETE" : key == Keys.Left ? "LEFT" : key == Keys.Right ? "RIGHT"
                 : key == Keys.Up ? "TOP" : key == Keys.Down ? "BOTTOM" : null;
             if (command == null || Sheet.FocusedRegion == null) return false;
