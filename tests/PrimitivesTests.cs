@@ -20,6 +20,7 @@ public class PrimitivesTests
     [InlineData("eOoM(1200*'mm)", "0")]
     [InlineData("eOoM.10(12345)", "10000")]
     [InlineData("OoM(700)", "2")]
+    [InlineData("OoM(0.004)", "-3")]
     [InlineData("OoM.10(700)", "100")]
     [InlineData("strsplit(\"a,,b\", \",\")", "mat(\"a\", \"\", \"b\", 3, 1)")]
     [InlineData("strjoin(\"-\", strsplit(\"a,b,c\", \",\"))", "\"a-b-c\"")]
@@ -33,6 +34,7 @@ public class PrimitivesTests
 
     [Theory]
     [InlineData("strjoin(1, strsplit(\"a,b\", \",\"))", "Error: IllegalArgument")]
+    [InlineData("strjoin(\"-\", mat(\"a\", 1, 2, 1))", "Error: IllegalArgument")]
     [InlineData("strsplit(1, \",\")", "Error: IllegalArgument")]
     [InlineData("Ones(1, 2, 3)", "Error: UndefinedFunction: no function Ones with 3 arguments")]
     public void WrongArgumentsAreErrorsAndTheSheetGoesOn(string call, string error)

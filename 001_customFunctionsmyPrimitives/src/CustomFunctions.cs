@@ -467,7 +467,7 @@ namespace customFunctions.myPrimitives
             }
 
             /// <summary>
-            /// Same shape as eOoM, except the logarithm is evaluated and then truncated rather than
+            /// Same shape as eOoM, except the logarithm is evaluated and then floored rather than
             /// rounded.
             /// </summary>
             public static Term[] OoM(Term[] val, Store context) {
@@ -484,10 +484,10 @@ namespace customFunctions.myPrimitives
                 exp.Add(new Term("10", TermType.Number, 0));
                 exp.Add(new Term(Functions.Log, TermType.Function, 2));
                 exp.Add(new Term(Functions.Eval, TermType.Function, 1));
-                // Trunc cuts toward zero, so it differs from eOoM: 700 gives log 2.85, which
-                // becomes 2 here but 3 in eOoM. For values below 1 it also cuts toward zero: 0.004
-                // gives -2.40, which becomes -2.
-                exp.Add(new Term(Functions.Trunc, TermType.Function, 1));
+                // Floor rounds down, so it differs from eOoM: 700 gives log 2.85, which becomes 2
+                // here but 3 in eOoM. For values below 1 it also rounds down: 0.004 gives -2.40,
+                // which becomes -3.
+                exp.Add(new Term(Functions.Floor, TermType.Function, 1));
                 exp.Add(new Term(Functions.If, TermType.Function, 3));
 
                 return Decision.Preprocessing(exp.ToArray(), ref context);
@@ -661,14 +661,13 @@ namespace customFunctions.myPrimitives
 						continue;
 					}
 				}
-				// Each leaf loses its first and last character, the quotes. A term with no
-				// children passes this test even when it is not a string, and is trimmed the same
-				// way.
-				if(pieces[i].ChildCount == 0 || pieces[i].Text.StartsWith("\"")){
+				// Each string leaf loses its first and last character, the quotes. A leaf that is
+				// not a string, such as a number, fails the test.
+				if(pieces[i].ChildCount == 0 && pieces[i].Text.StartsWith("\"")){
 					strArray.Add( pieces[i].Text.Substring(1, pieces[i].Text.Length-2) );
 				}else{
-			        // Any operator or function inside the list, such as an unevaluated expression,
-			        // makes the whole call fail.
+			        // Any number, operator or function inside the list, such as an unevaluated
+			        // expression, makes the whole call fail.
 			        throw new EvaluationException(Errors.IllegalArgument);
 			    }
 				i--;

@@ -51,7 +51,7 @@ namespace TalviMex.Math.Numeric
                 case Functions.Eval + "/1": return a[0];
                 case Functions.Sqrt + "/1": return Map(a[0], x => System.Math.Sqrt(x), 2);
                 case Functions.Abs + "/1": return Map(a[0], System.Math.Abs, 1);
-                case Functions.Trunc + "/1": return Map(a[0], System.Math.Truncate, 1);
+                case Functions.Floor + "/1": return Map(a[0], System.Math.Floor, 1);
                 case Functions.Log + "/2": return Number(System.Math.Log(Plain(a[0])) / System.Math.Log(Plain(a[1])));
                 case Functions.Nthroot + "/2": return Number(System.Math.Pow(Plain(a[0]), 1 / Plain(a[1])));
                 case Functions.Round + "/2":

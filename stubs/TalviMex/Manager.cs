@@ -87,7 +87,7 @@ namespace TalviMex.Manager
     public static class Functions
     {
         public const string Log = "log", Nthroot = "nthroot", El = "el", Matrix = "matrix", Eval = "eval", Mat = "mat",
-            Sys = "sys", Abs = "abs", Round = "round", If = "if", Trunc = "trunc", Sqrt = "sqrt", Transpose = "transpose",
+            Sys = "sys", Abs = "abs", Round = "round", If = "if", Floor = "floor", Sqrt = "sqrt", Transpose = "transpose",
             Tr = "tr", Length = "length", Stack = "stack", Augment = "augment", Line = "line";
     }
 
