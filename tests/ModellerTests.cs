@@ -174,6 +174,58 @@ public class ModellerTests
     }
 
     [Fact]
+    public void AFigureWithANonNumericPointIsFilledAndExportedWithoutIt()
+    {
+        Worksheet bar = Sheet.Open("<math>T := sys(mat(\"Bar\", mat(mat(\"x\", 0, 0, 0, 40, 20, 0, 20, 4, 2), \"black\", 1, \"yellow\", 1, 4), 2, 1), 1, 1)</math>"
+            + "<region tag=\"modeller\" templates=\"T\"><shapes><shape template=\"0\" x=\"-20\" y=\"-10\" width=\"40\" height=\"20\" /></shapes><input>M</input></region>");
+        bar.Evaluate();
+        ModellerRegion modeller = bar.Regions.OfType<ModellerRegion>().Single();
+        using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(200, 150))
+        {
+            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
+                modeller.OnPaint(new PaintEventArgs(g, new System.Drawing.Rectangle(0, 0, 200, 150)));
+            Assert.Equal(System.Drawing.Color.Yellow.ToArgb(), bitmap.GetPixel(70, 82).ToArgb());
+        }
+        string dxf = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".dxf");
+        bar.AskSavePath = filter => dxf;
+        bar.ClickMenuButton(modeller, "modeller_exporttodxf");
+        Assert.Equal("DXF file created.", modeller.Status);
+        File.Delete(dxf);
+    }
+
+    [Fact]
+    public void ParamsWrittenBackToBackAllLoadAndAShapeWithoutItsTemplateWritesNoValues()
+    {
+        Worksheet gone = Sheet.Open("<region tag=\"modeller\" templates=\"T\"><shapes><shape template=\"1\" uid=\"2\"><param>5</param><param>6</param></shape></shapes><input>M</input></region><math>M =</math>");
+        ModellerRegion modeller = gone.Regions.OfType<ModellerRegion>().Single();
+        Assert.Equal(new[] { 5.0, 6.0 }, modeller.GetCanvas().Primitives[0].Values);
+        gone.Evaluate();
+        Assert.EndsWith(", 0, 0, 2, 0, 0, 1, 10)", ((MathRegion)gone.Regions[1]).Result);
+    }
+
+    [Fact]
+    public void AUnitlessParameterReadsTheAppDecimalSymbol()
+    {
+        System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        try
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            GlobalParams.DecimalSymbol = ',';
+            using (ShapeProperties form = new ShapeProperties("Pin"))
+            {
+                int unit;
+                form.AddProperty("k", 2.5f, TalviMex.Math.Symbolic.Constants.One, -1, true);
+                Assert.Equal(2.5f, form.GetProperty("k", out unit));
+            }
+        }
+        finally
+        {
+            GlobalParams.DecimalSymbol = '.';
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void ARegionWithoutItsInputShowsItsErrorAndTheSheetGoesOn()
     {
         Worksheet hash = Sheet.Open("<region tag=\"modeller\"><shapes/><input>#</input></region><math>perc(50) =</math>");

@@ -459,6 +459,7 @@ namespace TalviMex.Control
                 // Centred over the bar's midpoint, 50 pixels from its right end.
                 e.Graphics.DrawString(text, f, Brushes.Black,
                     (int)(mainRect.Right - pad - 50 - maxSize.Width / 2), (int)(mainRect.Bottom - pad - 1 - maxSize.Height));
+                f.Dispose();
             }
 
             if (DrawTemplates)
@@ -467,7 +468,8 @@ namespace TalviMex.Control
                 Rectangle buttonsRect = new Rectangle(Size.Width - ButtonSize, 0, ButtonSize,
                     Size.Height);
                 buttonsRect.Offset(clip.X, clip.Y);
-                e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(240, 240, 240)), buttonsRect);
+                using (SolidBrush panel = new SolidBrush(Color.FromArgb(240, 240, 240)))
+                    e.Graphics.FillRectangle(panel, buttonsRect);
                 int top = 0;
                 for (int j = 0; j < Templates.Count; j++)
                     if (!IsButtonInvisible(j))
@@ -478,10 +480,8 @@ namespace TalviMex.Control
                         // painting.
                         if (!Focused)
                             CurrentTemplateId = -1;
-                        if (j == CurrentTemplateId)
-                            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(220, 240, 220)), buttonRect);
-                        else
-                            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(225, 225, 225)), buttonRect);
+                        using (SolidBrush button = new SolidBrush(j == CurrentTemplateId ? Color.FromArgb(220, 240, 220) : Color.FromArgb(225, 225, 225)))
+                            e.Graphics.FillRectangle(button, buttonRect);
                         // The name tooltip is drawn to the left of the hovered button, but not
                         // during a drag.
                         if (j == CurrentTemplateId && !isMouseDown)
@@ -547,12 +547,12 @@ namespace TalviMex.Control
             isChanged = false;
             Primitive oldShape = CurrentShape;
             Rectangle buttonsRect = new Rectangle(Size.Width - ButtonSize, 0, ButtonSize, Size.Height);
-            if (buttonsRect.Contains(e.Location))
+            if (DrawTemplates && buttonsRect.Contains(e.Location))
             {
                 CurrentTemplateId = -1;
                 // Row index; the loop maps it to the l-th visible template, skipping hidden ones.
                 // A press below the last button leaves CurrentTemplateId at -1.
-                int expectedTemplateId = e.Y / 30;
+                int expectedTemplateId = e.Y / ButtonSize;
                 for (int j = 0, l = 0; j < Templates.Count; j++)
                     if (!IsButtonInvisible(j))
                     {
@@ -793,7 +793,7 @@ namespace TalviMex.Control
                 int oldId = CurrentTemplateId;
                 CurrentTemplateId = -1;
                 Rectangle buttonsRect = new Rectangle(Size.Width - ButtonSize, 0, ButtonSize, Size.Height);
-                if (buttonsRect.Contains(e.Location))
+                if (DrawTemplates && buttonsRect.Contains(e.Location))
                 {
                     int expectedTemplateId = e.Y / ButtonSize;
                     for (int j = 0, l = 0; j < Templates.Count; j++)
@@ -872,7 +872,7 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (yMode == SnapType.Start)
-                                        height = CurrentShape.Bounds.Height + (yInit - globalCoords.Top);
+                                        height = CurrentShape.Bounds.Height + (yInit - globalCoords.Top) / Factor;
                                     y = globalCoords.Top;
                                     snapHorizontal = new SnapInfo(CurrentShape, primitive, SnapType.Start);
                                 }
@@ -881,8 +881,8 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (yMode == SnapType.End)
-                                        height = CurrentShape.Bounds.Height + globalCoords.Bottom - 
-                                            (yInit + currentCoords.Height);
+                                        height = CurrentShape.Bounds.Height + (globalCoords.Bottom - 
+                                            (yInit + currentCoords.Height)) / Factor;
                                     else
                                         y = globalCoords.Bottom - currentCoords.Height;
                                     snapHorizontal = new SnapInfo(CurrentShape, primitive, SnapType.End);
@@ -892,7 +892,7 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (yMode == SnapType.Start)
-                                        height = CurrentShape.Bounds.Height + (yInit - globalCoords.Bottom);
+                                        height = CurrentShape.Bounds.Height + (yInit - globalCoords.Bottom) / Factor;
                                     y = globalCoords.Bottom;
                                     snapHorizontal = new SnapInfo(CurrentShape, primitive, SnapType.Start);
                                 }
@@ -901,8 +901,8 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (yMode == SnapType.End)
-                                        height = CurrentShape.Bounds.Height + globalCoords.Top - 
-                                            (yInit + currentCoords.Height);
+                                        height = CurrentShape.Bounds.Height + (globalCoords.Top - 
+                                            (yInit + currentCoords.Height)) / Factor;
                                     else
                                         y = globalCoords.Top - currentCoords.Height;
                                     snapHorizontal = new SnapInfo(CurrentShape, primitive, SnapType.End);
@@ -933,7 +933,7 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (xMode == SnapType.Start)
-                                        width = CurrentShape.Bounds.Width + (xInit - globalCoords.Left);
+                                        width = CurrentShape.Bounds.Width + (xInit - globalCoords.Left) / Factor;
                                     x = globalCoords.Left;
                                     snapVertical = new SnapInfo(CurrentShape, primitive, SnapType.Start);
                                 }
@@ -942,8 +942,8 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (xMode == SnapType.End)
-                                        width = CurrentShape.Bounds.Width + globalCoords.Right - 
-                                            (xInit + currentCoords.Width);
+                                        width = CurrentShape.Bounds.Width + (globalCoords.Right - 
+                                            (xInit + currentCoords.Width)) / Factor;
                                     else
                                         x = globalCoords.Right - currentCoords.Width;
                                     snapVertical = new SnapInfo(CurrentShape, primitive, SnapType.End);
@@ -953,7 +953,7 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (xMode == SnapType.Start)
-                                        width = CurrentShape.Bounds.Width + (xInit - globalCoords.Right);
+                                        width = CurrentShape.Bounds.Width + (xInit - globalCoords.Right) / Factor;
                                     x = globalCoords.Right;
                                     snapVertical = new SnapInfo(CurrentShape, primitive, SnapType.Start);
                                 }
@@ -962,8 +962,8 @@ namespace TalviMex.Control
                                 {
                                     //Resize
                                     if (xMode == SnapType.End)
-                                        width = CurrentShape.Bounds.Width + globalCoords.Left - 
-                                            (xInit + currentCoords.Width);
+                                        width = CurrentShape.Bounds.Width + (globalCoords.Left - 
+                                            (xInit + currentCoords.Width)) / Factor;
                                     else
                                         x = globalCoords.Left - currentCoords.Width;
                                     snapVertical = new SnapInfo(CurrentShape, primitive, SnapType.End);
@@ -1069,6 +1069,7 @@ namespace TalviMex.Control
                 RequestForEvaluation();
                 this.Invalidate();
             }
+            form.Dispose();
         }
 
         public override RegionBase Clone()

@@ -109,9 +109,9 @@ namespace TalviMex.Control {
                         float yy = primitive.Bounds.Y + (float)fig.Points[i].Y * primitive.Bounds.Height * (1 - relYt);
                         points.Add(new PolylineVertex(new Vector2f(xx / 100, -yy / 100)));
                     }
-                    // The polyline is closed only when the first and last source points have equal
-                    // coordinates.
-                    Polyline poly = new Polyline(points, fig.Points[0].X == fig.Points[fig.Points.Length - 1].X && fig.Points[0].Y == fig.Points[fig.Points.Length - 1].Y);
+                    // The polyline is closed only when the first and last exported points have
+                    // equal coordinates.
+                    Polyline poly = new Polyline(points, points.Count > 0 && points[0].Location.X == points[points.Count - 1].Location.X && points[0].Location.Y == points[points.Count - 1].Location.Y);
                     poly.Layer = layer;
                     poly.Thickness = fig.Pen.Width;
                     poly.Color = GetColor(fig.Pen.Color);

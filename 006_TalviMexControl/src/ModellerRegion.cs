@@ -777,7 +777,7 @@ namespace TalviMex.Control
                         canv.CurrentShape = prim;
                 }
                 else if (reader.NodeType == XmlNodeType.Element && reader.Name == "param")
-                    canv.Primitives[canv.Primitives.Count - 1].Values.Add(reader.ReadElementContentAsFloat());
+                    canv.Primitives[canv.Primitives.Count - 1].Values.Add(XmlConvert.ToSingle(reader.ReadString()));
                 else if ((reader.NodeType == XmlNodeType.EndElement || reader.IsEmptyElement) && reader.Name == "shapes")
                     break;
             }

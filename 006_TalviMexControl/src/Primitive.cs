@@ -116,22 +116,24 @@ namespace TalviMex.Control
             terms.Add(new Term(LayoutId.ToString(), TermType.Number, 0));
             terms.Add(new Term(UniqueId.ToString(), TermType.Number, 0));
 
-            // Values are paired in order with the template's Params, so Values needs at least as
-            // many entries as Params. Each value is multiplied by its units, and the results are
-            // packed into a Values.Count by 1 matrix.
-            if (Values.Count > 0)
+            // Values are paired in order with the template's Params: a missing value takes the
+            // parameter's default and a value beyond the last parameter is left out. Each value
+            // is multiplied by its units, and the results are packed into a Params.Count by 1
+            // matrix.
+            ShapeTemplate template = vp.TemplateById(TemplateId);
+            if (Values.Count > 0 && template.Shape.Params.Count > 0)
             {
-                ShapeTemplate template = vp.TemplateById(TemplateId);
                 int j = 0;
                 foreach (KeyValuePair<string, ParamValue> de in template.Shape.Params)
                 {
-                    terms.Add(new Term(MathMethods.LongNumber(Values[j++]), TermType.Number, 0));
+                    terms.Add(new Term(MathMethods.LongNumber(j < Values.Count ? Values[j] : de.Value.ToDouble()), TermType.Number, 0));
+                    j++;
                     terms.AddRange(de.Value.Units.ToTerms());
                     terms.Add(new Term("*", TermType.Operator, 2));
                 }
-                terms.Add(new Term(Values.Count.ToString(), TermType.Number, 0));
+                terms.Add(new Term(j.ToString(), TermType.Number, 0));
                 terms.Add(new Term(1.ToString(), TermType.Number, 0));
-                terms.Add(new Term(Functions.Mat, TermType.Function, Values.Count + 2));
+                terms.Add(new Term(Functions.Mat, TermType.Function, j + 2));
             }
             else
             {

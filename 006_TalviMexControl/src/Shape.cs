@@ -110,9 +110,11 @@ namespace TalviMex.Control
                         {
                             x1 = 0;
                             y1 = 0;
-                            using (Graphics g = Graphics.FromImage(new Bitmap(1, 1)))
+                            using (Bitmap b = new Bitmap(1, 1))
+                            using (Graphics g = Graphics.FromImage(b))
+                            using (Font font = new Font(FontFamily.GenericMonospace, ((VertexText)v).FontHeight))
                             {
-                                SizeF s = g.MeasureString(((VertexText)v).Text, new Font(FontFamily.GenericMonospace, ((VertexText)v).FontHeight));
+                                SizeF s = g.MeasureString(((VertexText)v).Text, font);
                                 if (((VertexText)v).Angle == 270)
                                 {
                                     x2 = s.Height;
@@ -217,10 +219,12 @@ namespace TalviMex.Control
             {
                 if(fig.Brush != null)
                 {
-                    PointF[] points= new PointF[fig.Points.Length];
+                    // A null break point is left out of the filled outline.
+                    List<PointF> points= new List<PointF>();
                     for (int i = 0; i < fig.Points.Length; i++)
-                        points[i] = new PointF(rect.X + (float)fig.Points[i].X * rect.Width, rect.Y + (float)fig.Points[i].Y * rect.Height);
-                    g.FillPolygon(fig.Brush, points);
+                        if (fig.Points[i] != null)
+                            points.Add(new PointF(rect.X + (float)fig.Points[i].X * rect.Width, rect.Y + (float)fig.Points[i].Y * rect.Height));
+                    g.FillPolygon(fig.Brush, points.ToArray());
                 }
                 if (fig.Points.Length == 1 && fig.Points[0] is VertexText)
                 {
@@ -258,7 +262,7 @@ namespace TalviMex.Control
                     }
                     else
                     {
-                        g.DrawString(s, f, new SolidBrush(((VertexText)fig.Points[0]).TextColor), tx + rect.Width / 2 - (int)te.Width / 2, ty);
+                        g.DrawString(s, f, new SolidBrush(((VertexText)fig.Points[0]).TextColor), isThumb ? tx : tx + rect.Width / 2 - (int)te.Width / 2, ty);
                     }
                 }
                 for (int i = 1; i < fig.Points.Length; i++)

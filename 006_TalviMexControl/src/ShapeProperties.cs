@@ -131,7 +131,7 @@ namespace TalviMex.Control
 					return (float) Decision.NumericCalculation(terms.ToArray(), ref store).obj.ToDouble();
 				}
 				else
-					return (float) Convert.ToDouble(value);
+					return (float) Convert.ToDouble(value.Replace(GlobalParams.DecimalSymbol, GlobalParams.DecimalSymbolSystem));
 			}
 
 			protected override void Dispose(bool disposing)
