@@ -50,8 +50,8 @@ namespace ImageRegionPlugin
 							// still gives a usable path.
 							string path = tDouble.Text.Replace("\"", "");
 							// A bare file name with no folder is resolved against the folder of
-							// the saved worksheet.
-							if (string.IsNullOrEmpty(Path.GetDirectoryName(path)))
+							// the saved worksheet; before the first save, against the current folder.
+							if (string.IsNullOrEmpty(Path.GetDirectoryName(path)) && !string.IsNullOrEmpty(store.FileName))
 							{
 								canv.LoadFromFile(Path.Combine(Path.GetDirectoryName(store.FileName),path));
 							}

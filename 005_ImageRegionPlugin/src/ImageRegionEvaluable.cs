@@ -38,14 +38,16 @@ namespace ImageRegionPlugin
 					imageType = region.imageType;
 					// The source picture is drawn unscaled onto a blank bitmap of this region's
 					// size, so any part beyond that size is cut off.
-					Graphics.FromImage(image).DrawImage(region.image,new Point(0,0));
+					using (Graphics g = Graphics.FromImage(image))
+						g.DrawImage(region.image,new Point(0,0));
 					break;
 				case EnImageType.itSvg:
 					imageType = EnImageType.itSvg;
-					// The SVG is rendered from the source region's document, and the raster result
-					// is taken from the source's renderer.
-					region.svgRenderer.Render(region.svgWindow.Document as SvgDocument);
-					image = region.svgRenderer.RasterImage;
+					// The SVG is loaded from the source region's file and rendered by this region's
+					// own renderer, so a later resize re-renders it here.
+					svgWindow.Source = region.svgWindow.Source;
+					svgRenderer.Render(svgWindow.Document as SvgDocument);
+					image = svgRenderer.RasterImage;
 					break;
 				default:
 					imageType = EnImageType.itNone;
@@ -70,7 +72,8 @@ namespace ImageRegionPlugin
 		public void LoadFromFile(string FileName)
 		{
 			// The reset happens first, so a missing file leaves an empty picture instead of the
-			// old one.
+			// old one, which is released with its file.
+			if (image != null) image.Dispose();
 			Initialize();
 			
 			if (!File.Exists(FileName)) return;
@@ -81,8 +84,8 @@ namespace ImageRegionPlugin
 			{
 				try
 				{
-					// Any SVG load or render failure is swallowed, which leaves the blank state
-					// from Initialize.
+					// An SVG load or render failure is passed on to the caller, which shows it. The
+					// picture stays the blank one from Initialize.
 					svgWindow.Source = FileName;
 					svgWindow.Resize(Size.Width, Size.Height);
 					svgRenderer.Render(svgWindow.Document as SvgDocument);
@@ -90,7 +93,9 @@ namespace ImageRegionPlugin
 					imageType = EnImageType.itSvg;
 				}
 				catch
-				{}
+				{
+					throw;
+				}
 			}
 			else
 			{
@@ -127,7 +132,9 @@ namespace ImageRegionPlugin
 							// A bitmap is cropped or padded to the new size, not stretched.
 							var oldI = image;
 							image = new Bitmap(Size.Width,Size.Height);
-							Graphics.FromImage(image).DrawImage(oldI,new Point(0,0));
+							using (Graphics g = Graphics.FromImage(image))
+								g.DrawImage(oldI,new Point(0,0));
+							oldI.Dispose();
 						}
 						break;
 					case EnImageType.itSvg:
