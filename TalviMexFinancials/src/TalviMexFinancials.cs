@@ -167,24 +167,24 @@ namespace TalviMexFinancials
                         // context before being spliced into the result, so the result holds the
                         // preprocessed terms and not the raw argument terms.
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
-                        Term[] tPmt = Decision.Preprocessing(args[2], ref context);
-                        Term[] tNper = Decision.Preprocessing(args[3], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
+                        Term[] tPv = Decision.Preprocessing(args[2], ref context);
+                        Term[] tPer = Decision.Preprocessing(args[3], ref context);
 
                         // The exponent here is the fourth argument, while the exponent inside
                         // tPayment is the second argument.
-                        Term[] tInterest = CalcInterest(tRate, tNper, context); //(1+rate)^nper
+                        Term[] tInterest = CalcInterest(tRate, tPer, context); //(1+rate)^per
                         // Arguments go to CalcPayment in the order (rate, second, third). The
                         // payment term is therefore third * rate * (1+rate)^second /
                         // ((1+rate)^second - 1).
-                        Term[] tPayment = CalcPayment(tRate, tPv, tPmt, context);
+                        Term[] tPayment = CalcPayment(tRate, tNper, tPv, context);
 
                         // In postfix this builds tInterest * third - ((tInterest - 1) / rate) *
                         // tPayment. The subtraction at the end takes the product before it as its
                         // right operand.
                         List<Term> tList = new List<Term>();
                         tList.AddRange(tInterest);
-                        tList.AddRange(tPmt);
+                        tList.AddRange(tPv);
                         tList.Add(new Term("*", TermType.Operator, 2));
                         tList.AddRange(tInterest);
                         tList.Add(new Term("1", TermType.Numeric, 0));
@@ -257,14 +257,14 @@ namespace TalviMexFinancials
                     if (root.Type == TermType.Function & root.Text == "cumint" & root.ChildCount == 4)
                     {
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
-                        Term[] tPmt = Decision.Preprocessing(args[2], ref context);
-                        Term[] tNper = Decision.Preprocessing(args[3], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
+                        Term[] tPv = Decision.Preprocessing(args[2], ref context);
+                        Term[] tPer = Decision.Preprocessing(args[3], ref context);
 
                         // As in "bal", the exponent is the fourth argument, and tPayment takes its
                         // exponent from the second argument.
-                        Term[] tInterest = CalcInterest(tRate, tNper, context); //(1+rate)^nper
-                        Term[] tPayment = CalcPayment(tRate, tPv, tPmt, context);
+                        Term[] tInterest = CalcInterest(tRate, tPer, context); //(1+rate)^per
+                        Term[] tPayment = CalcPayment(tRate, tNper, tPv, context);
 
                         // In postfix this builds (tInterest - 1) * third - ((tInterest -
                         // rate*fourth - 1) / rate) * tPayment.
@@ -272,11 +272,11 @@ namespace TalviMexFinancials
                         tList.AddRange(tInterest);
                         tList.Add(new Term("1", TermType.Numeric, 0));
                         tList.Add(new Term("-", TermType.Operator, 2));
-                        tList.AddRange(tPmt);
+                        tList.AddRange(tPv);
                         tList.Add(new Term("*", TermType.Operator, 2));
                         tList.AddRange(tInterest);
                         tList.AddRange(tRate);
-                        tList.AddRange(tNper);
+                        tList.AddRange(tPer);
                         // This multiply binds only rate and the fourth argument. The minus that
                         // follows subtracts that product from tInterest.
                         tList.Add(new Term("*", TermType.Operator, 2));
@@ -298,12 +298,12 @@ namespace TalviMexFinancials
                     if (root.Type == TermType.Function & root.Text == "cumprn" & root.ChildCount == 4)
                     {
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
-                        Term[] tPmt = Decision.Preprocessing(args[2], ref context);
-                        Term[] tNper = Decision.Preprocessing(args[3], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
+                        Term[] tPv = Decision.Preprocessing(args[2], ref context);
+                        Term[] tPer = Decision.Preprocessing(args[3], ref context);
 
-                        Term[] tInterest = CalcInterest(tRate, tNper, context); //(1+rate)^nper
-                        Term[] tPayment = CalcPayment(tRate, tPv, tPmt, context);
+                        Term[] tInterest = CalcInterest(tRate, tPer, context); //(1+rate)^per
+                        Term[] tPayment = CalcPayment(tRate, tNper, tPv, context);
 
                         // In postfix this builds (1 - tInterest) * third + ((tInterest - 1) /
                         // rate) * tPayment. The 1 is pushed before tInterest so that the minus
@@ -312,7 +312,7 @@ namespace TalviMexFinancials
                         tList.Add(new Term("1", TermType.Numeric, 0));
                         tList.AddRange(tInterest);
                         tList.Add(new Term("-", TermType.Operator, 2));
-                        tList.AddRange(tPmt);
+                        tList.AddRange(tPv);
                         tList.Add(new Term("*", TermType.Operator, 2));
                         tList.AddRange(tInterest);
                         tList.Add(new Term("1", TermType.Numeric, 0));
@@ -332,13 +332,13 @@ namespace TalviMexFinancials
                     if (root.Type == TermType.Function & root.Text == "pmt" & root.ChildCount == 3)
                     {
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
                         Term[] tFv = Decision.Preprocessing(args[2], ref context);
 
                         // The result is the same term list CalcPayment returns. For example, rate
                         // 0.01, second argument 12 and third 1000 give 1000 * 0.01 * 1.126825 /
                         // 0.126825, about 88.85.
-                        result = CalcPayment(tRate, tPv, tFv, context);
+                        result = CalcPayment(tRate, tNper, tFv, context);
                         return true;
                     }
                     break;
@@ -347,10 +347,10 @@ namespace TalviMexFinancials
                     //fv (rate, nper, pmt) (cash flow function)
                     if (root.Type == TermType.Function & root.Text == "fv" & root.ChildCount == 3)
                     {
-                        // These local names do not follow the signature text. The second argument
-                        // is used as the exponent and the third as the multiplier.
+                        // The second argument is used as the exponent and the third as the
+                        // multiplier.
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
                         Term[] tPmt = Decision.Preprocessing(args[2], ref context);
 
                         // This builds (1+rate)^second * third. For example, rate 0.1, 2 periods
@@ -358,7 +358,7 @@ namespace TalviMexFinancials
                         List<Term> tAdd = new List<Term>();
 
                         //fv (rate, nper, pmt) (cash flow function)
-                        tAdd.AddRange(CalcInterest(tRate, tPv, context));
+                        tAdd.AddRange(CalcInterest(tRate, tNper, context));
                         // The multiplier is pushed after the interest term, so the closing
                         // multiply pairs the two.
                         tAdd.AddRange(tPmt);
@@ -373,7 +373,7 @@ namespace TalviMexFinancials
                         // This is the four-argument form. The rate is split over freq sub-periods
                         // and the exponent is scaled by freq.
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
                         Term[] tPmt = Decision.Preprocessing(args[2], ref context);
                         Term[] tFreq = Decision.Preprocessing(args[3], ref context);
 
@@ -385,7 +385,7 @@ namespace TalviMexFinancials
                         tAdd.AddRange(tFreq);
                         tAdd.Add(new Term("/", TermType.Operator, 2));
                         tAdd.Add(new Term("+", TermType.Operator, 2));
-                        tAdd.AddRange(tPv);
+                        tAdd.AddRange(tNper);
                         tAdd.AddRange(tFreq);
                         tAdd.Add(new Term("*", TermType.Operator, 2));
                         // At this point the stack holds 1 + rate/freq and second*freq. The power
@@ -404,7 +404,7 @@ namespace TalviMexFinancials
                     {
                         // The second argument is used as the exponent of (1+rate).
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
                         Term[] tPmt = Decision.Preprocessing(args[2], ref context);
 
                         // This builds ((1+rate)^second - 1) / rate * third. For example, rate 0.1,
@@ -412,7 +412,7 @@ namespace TalviMexFinancials
                         List<Term> tAdd = new List<Term>();
 
                         //fva (rate, nper, pmt) (cash flow function)
-                        tAdd.AddRange(CalcInterest(tRate, tPv, context));
+                        tAdd.AddRange(CalcInterest(tRate, tNper, context));
                         tAdd.Add(new Term("1", TermType.Numeric, 0));
                         tAdd.Add(new Term("-", TermType.Operator, 2));
                         tAdd.AddRange(tRate);
@@ -509,14 +509,14 @@ namespace TalviMexFinancials
                     if (root.Type == TermType.Function & root.Text == "prnpmt" & root.ChildCount == 4)
                     {
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
-                        Term[] tPmt = Decision.Preprocessing(args[2], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
+                        Term[] tPv = Decision.Preprocessing(args[2], ref context);
                         Term[] tPer = Decision.Preprocessing(args[3], ref context);
 
                         Term[] tInterest = null;
                         // tPayment takes its exponent from the second argument, and the per
                         // argument only affects the growth term below.
-                        Term[] tPayment = CalcPayment(tRate, tPv, tPmt, context);
+                        Term[] tPayment = CalcPayment(tRate, tNper, tPv, context);
 
                         // The period is reduced by one before use as an exponent, so period 1
                         // gives (1+rate)^0 = 1.
@@ -535,7 +535,7 @@ namespace TalviMexFinancials
                         tTerms.Clear();
                         tTerms.AddRange(tPayment);
                         tTerms.AddRange(tRate);
-                        tTerms.AddRange(tPmt);
+                        tTerms.AddRange(tPv);
                         tTerms.Add(new Term("*", TermType.Operator, 2));
                         tTerms.Add(new Term("-", TermType.Operator, 2));
                         tTerms.AddRange(tInterest);
@@ -550,14 +550,14 @@ namespace TalviMexFinancials
                     if (root.Type == TermType.Function & root.Text == "intpmt" & root.ChildCount == 4)
                     {
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
-                        Term[] tPmt = Decision.Preprocessing(args[2], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
+                        Term[] tPv = Decision.Preprocessing(args[2], ref context);
                         Term[] tPer = Decision.Preprocessing(args[3], ref context);
 
                         Term[] tInterest = null;
                         // This uses the same setup as "prnpmt": the payment comes from the second
                         // and third arguments, and the exponent is per - 1.
-                        Term[] tPayment = CalcPayment(tRate, tPv, tPmt, context);
+                        Term[] tPayment = CalcPayment(tRate, tNper, tPv, context);
 
                         List<Term> tTerms = new List<Term>();
                         tTerms.AddRange(tPer);
@@ -574,7 +574,7 @@ namespace TalviMexFinancials
                         // by rate.
                         tTerms.Clear();
                         tTerms.AddRange(tInterest);
-                        tTerms.AddRange(tPmt);
+                        tTerms.AddRange(tPv);
                         tTerms.Add(new Term("*", TermType.Operator, 2));
                         tTerms.AddRange(tInterest);
                         tTerms.Add(new Term("1", TermType.Numeric, 0));
@@ -622,7 +622,7 @@ namespace TalviMexFinancials
                         // This is the four-argument form. It mirrors the four-argument "fv", with
                         // the growth term used as the divisor.
                         Term[] tRate = Decision.Preprocessing(args[0], ref context);
-                        Term[] tPv = Decision.Preprocessing(args[1], ref context);
+                        Term[] tNper = Decision.Preprocessing(args[1], ref context);
                         Term[] tFv = Decision.Preprocessing(args[2], ref context);
                         Term[] tFreq = Decision.Preprocessing(args[3], ref context);
 
@@ -635,7 +635,7 @@ namespace TalviMexFinancials
                         tDiv.AddRange(tFreq);
                         tDiv.Add(new Term("/", TermType.Operator, 2));
                         tDiv.Add(new Term("+", TermType.Operator, 2));
-                        tDiv.AddRange(tPv);
+                        tDiv.AddRange(tNper);
                         tDiv.AddRange(tFreq);
                         tDiv.Add(new Term("*", TermType.Operator, 2));
                         tDiv.Add(new Term("^", TermType.Operator, 2));
@@ -701,8 +701,7 @@ namespace TalviMexFinancials
         /// <returns></returns>
         public Term[] CalcPayment(Term[] tRate, Term[] tNper, Term[] tPv, Store store)
         {
-            // The parameter names describe the formula shown above, but callers pass (rate,
-            // exponent, multiplier). The third argument is always the factor applied last.
+            // The third argument is always the factor applied last.
             List<Term> tList = new List<Term>();
             Term[] tInterest = null;
 
