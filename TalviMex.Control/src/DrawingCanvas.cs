@@ -1061,7 +1061,7 @@ namespace TalviMex.Control
                 primitive.Bounds = newBounds;
                 for (int i = 0; i < paramNames.Count; i++)
                 {
-                    primitive.Values[i] = (double)form.GetProperty(paramNames[i], out unitIndex);
+                    primitive.Values[i] = form.GetProperty(paramNames[i], out unitIndex);
                     // The chosen unit is stored on the template, so it applies to every shape of
                     // that template.
                     template.Shape.Params[paramNames[i]].SelectedUnitIndex = unitIndex;

@@ -29,15 +29,13 @@ namespace TalviMex.Control {
         }
 
         RegionBase IPluginCustomRegion.CreateNew() {
-            ModellerRegion r = new ModellerRegion();
-            return r;
+            return new ModellerRegion();
         }
 
         DragAndDropFileType[] IPluginCustomRegion.DragAndDropFileTypes {
             get { return dragAndDropFileTypes; }
         }
 
-        static ButtonAction b;
         /// <summary>
         /// Writes the visible primitives of the region to the path picked in the save dialog.
         /// Predefined primitives go first, then user primitives. Coordinates are divided by 100 and
@@ -85,14 +83,14 @@ namespace TalviMex.Control {
                     {
                         float tx = primitive.Bounds.X + (float)fig.Points[0].X * primitive.Bounds.Width * (1 - relXt) + primitive.Bounds.Width / 2;
                         float ty = primitive.Bounds.Y + (float)fig.Points[0].Y * primitive.Bounds.Height * (1 - relYt) + primitive.Bounds.Height / 2;
-                        VertexText vv = (VertexText)fig.Points[0];
+                        VertexText vertexText = (VertexText)fig.Points[0];
                         TextStyle txtStyle = new TextStyle("True type font", "Arial.ttf");
-                        Text txt = new Text(vv.Text, new Vector3f(tx / 100, -ty / 100, 0), vv.FontHeight / 100, txtStyle);
+                        Text txt = new Text(vertexText.Text, new Vector3f(tx / 100, -ty / 100, 0), vertexText.FontHeight / 100, txtStyle);
                         txt.Layer = txtLayer;
                         // The angle is negated because the flipped Y axis reverses the sense of
                         // rotation.
-                        txt.Rotation = -vv.Angle;
-                        txt.Color = GetColor(vv.TextColor);
+                        txt.Rotation = -vertexText.Angle;
+                        txt.Color = GetColor(vertexText.TextColor);
                         txt.Alignment = netDxf.TextAlignment.MiddleCenter;
                         doc.AddEntity(txt);
                         continue;
@@ -165,7 +163,7 @@ namespace TalviMex.Control {
             {
                    ((ModellerRegion)context.CurrentRegions[0]).DrawTemplates = !args.MenuButton.Checked;
                     args.MenuButton.Checked = !args.MenuButton.Checked;
-                    ((RegionBase)(RegionEvaluable)context.CurrentRegions[0]).Invalidate();
+                    context.CurrentRegions[0].Invalidate();
                 });
 
             mShowTemplate.Checked = ((ModellerRegion)context.CurrentRegions[0]).DrawTemplates;
@@ -176,7 +174,6 @@ namespace TalviMex.Control {
                 mainMenu.AppendChild(new MenuButton("-"));
                 foreach (string str in ((ModellerRegion)context.CurrentRegions[0]).possibleTemplateNames)
                 {
-                    string s = str;
                     // One handler serves every item and takes the name from the clicked button's
                     // text. Clicking the checked item clears the selection to an empty string.
                     // Re-evaluation is requested because the selection changes the result.
@@ -186,7 +183,7 @@ namespace TalviMex.Control {
                         args.MenuButton.Checked = !args.MenuButton.Checked;
                         ((RegionEvaluable)context.CurrentRegions[0]).RequestForEvaluation();
                     };
-                    MenuButton subMItem = new MenuButton(s, templateAction);
+                    MenuButton subMItem = new MenuButton(str, templateAction);
                     // Only the item equal to the stored selection starts checked.
                     if (str == ((ModellerRegion)context.CurrentRegions[0]).selectedTemplateName)
                         subMItem.Checked = true;
@@ -198,7 +195,7 @@ namespace TalviMex.Control {
             {
                 ((ModellerRegion)context.CurrentRegions[0]).DrawScale = !args.MenuButton.Checked;
                 args.MenuButton.Checked = !args.MenuButton.Checked;
-                ((RegionBase)(RegionEvaluable)context.CurrentRegions[0]).Invalidate();
+                context.CurrentRegions[0].Invalidate();
             });
             mShowScale.Checked = ((ModellerRegion)context.CurrentRegions[0]).DrawScale;
             mainMenuDepended.AppendChild(mShowScale);
@@ -207,7 +204,6 @@ namespace TalviMex.Control {
             {
                 foreach (string str in ((ModellerRegion)context.CurrentRegions[0]).possiblePredifinedLayouts)
                 {
-                    string s = str;
                     // Same toggle scheme as templates, for predefined layouts.
                     if (predifinedLayoutAction == null) predifinedLayoutAction = delegate(MenuButtonArgs args)
                     {
@@ -215,7 +211,7 @@ namespace TalviMex.Control {
                         args.MenuButton.Checked = !args.MenuButton.Checked;
                         ((RegionEvaluable)context.CurrentRegions[0]).RequestForEvaluation();
                     };
-                    MenuButton subMItem = new MenuButton(s, predifinedLayoutAction);
+                    MenuButton subMItem = new MenuButton(str, predifinedLayoutAction);
                     if (str == ((ModellerRegion)context.CurrentRegions[0]).selectedPredifinedLayout)
                         subMItem.Checked = true;
                     mainMenuLayout.AppendChild(subMItem);
@@ -227,7 +223,6 @@ namespace TalviMex.Control {
                 mainMenuDepended.AppendChild(new MenuButton("-"));
                 foreach (string str in ((ModellerRegion)context.CurrentRegions[0]).possibleDependedLayouts)
                 {
-                    string s = str;
                     // Same toggle scheme, for dependent layouts. A non-empty selection makes
                     // Primitive.ToTerms scale sizes by the layout.
                     if (dependedLayoutAction == null) dependedLayoutAction = delegate(MenuButtonArgs args)
@@ -236,7 +231,7 @@ namespace TalviMex.Control {
                         args.MenuButton.Checked = !args.MenuButton.Checked;
                         ((RegionEvaluable)context.CurrentRegions[0]).RequestForEvaluation();
                     };
-                    MenuButton subMItem = new MenuButton(s, dependedLayoutAction);
+                    MenuButton subMItem = new MenuButton(str, dependedLayoutAction);
                     if (str == ((ModellerRegion)context.CurrentRegions[0]).selectedDependedLayout)
                         subMItem.Checked = true;
                     mainMenuDepended.AppendChild(subMItem);

@@ -34,9 +34,9 @@ namespace TalviMex.Control
         {
             get
             {
-                Point location = ((RegionBase)canv).Location;
+                Point location = canv.Location;
                 // The width excludes the template button strip when templates are drawn.
-                return new Rectangle(location.X, ((RegionBase)canv).Location.Y, ((RegionBase)canv).Size.Width - (canv.DrawTemplates ? canv.ButtonSize : 0), ((RegionBase)canv).Size.Height);
+                return new Rectangle(location.X, location.Y, canv.Size.Width - (canv.DrawTemplates ? canv.ButtonSize : 0), canv.Size.Height);
             }
         }
 
@@ -336,7 +336,7 @@ namespace TalviMex.Control
                                 // This inverts the value passed in: the factor is the layout
                                 // divided by the returned scale. For example, a layout of 50 and a
                                 // returned 25 give a factor of 2.
-                                newFactor = (float)(canv.CurrentLayout.Value / ((TNumber)tmpValue)).obj.ToDouble();
+                                newFactor = (float)(canv.CurrentLayout.Value / tmpValue).obj.ToDouble();
                             }
                             if (fctn.Variables.Length > 2)
                             {
@@ -344,13 +344,13 @@ namespace TalviMex.Control
                                 TNumber tmpValue = Decision.NumericCalculation(tmpTerms, ref store);
                                 // This inverts the shift. For example, a value of 100, a layout of
                                 // 200 and a factor of 1 give 0.5 * 100 * 1 = 50.
-                                x = (float)(((TNumber)tmpValue / canv.CurrentLayout.Value)).obj.ToDouble() * 100f * newFactor;
+                                x = (float)(tmpValue / canv.CurrentLayout.Value).obj.ToDouble() * 100f * newFactor;
                             }
                             if (fctn.Variables.Length > 3)
                             {
                                 Term[] tmpTerms = GetDefinitionByName(store, fctn.Variables[3].Text, false, new Term[] { }).Answer;
                                 TNumber tmpValue = Decision.NumericCalculation(tmpTerms, ref store);
-                                y = (float)(((TNumber)tmpValue / canv.CurrentLayout.Value)).obj.ToDouble() * 100f * newFactor;
+                                y = (float)(tmpValue / canv.CurrentLayout.Value).obj.ToDouble() * 100f * newFactor;
                             }
                             if (fctn.Variables.Length > 4)
                             {
@@ -399,49 +399,49 @@ namespace TalviMex.Control
                             // The function can rewrite this region's own variable. Its matrix
                             // columns are: 0 template, 1 to 4 rectangle, 5 selected, 6 layout, 7
                             // uid, 8 values, 9 parent.
-                            Definition lyding = GetDefinitionByName(store, Terms[0].Text, false, new Term[] { });
-                            TNumber lydd = Decision.NumericCalculation(lyding.Answer, ref store);
+                            Definition regionDefinition = GetDefinitionByName(store, Terms[0].Text, false, new Term[] { });
+                            TNumber regionValue = Decision.NumericCalculation(regionDefinition.Answer, ref store);
 
-                            if (lydd.obj is TMatrix)
+                            if (regionValue.obj is TMatrix)
                             {
-                                TMatrix lydm = (TMatrix)lydd.obj;
+                                TMatrix regionMatrix = (TMatrix)regionValue.obj;
                                 // Only primitives in layout 0 or in the current layout are
                                 // replaced. Other layouts keep their shapes.
                                 for (int i = canv.Primitives.Count - 1; i >= 0; i--)
                                     if (canv.Primitives[i].LayoutId == 0 || canv.Primitives[i].LayoutId == canv.CurrentLayout.Key)
                                         canv.Primitives.RemoveAt(i);
-                                for (int i = 0; i < lydm.unit.GetLength(0); i++)
+                                for (int i = 0; i < regionMatrix.unit.GetLength(0); i++)
                                 {
-                                    double lylid = lydm[i, 6].obj.ToDouble();
+                                    double layoutId = regionMatrix[i, 6].obj.ToDouble();
                                     // Rows for other layouts are skipped. Layout 0 rows apply to
                                     // every layout.
-                                    if (lylid != 0 && lylid != canv.CurrentLayout.Key)
+                                    if (layoutId != 0 && layoutId != canv.CurrentLayout.Key)
                                         continue;
-                                    double lytpid = lydm[i, 0].obj.ToDouble() - 1;
-                                    double lyx = (lydm[i, 1] * koeff).obj.ToDouble(),
-                                        lyy = (lydm[i, 2] * koeff).obj.ToDouble(),
-                                        lyw = (lydm[i, 3] * koeff).obj.ToDouble(),
-                                        lyh = (lydm[i, 4] * koeff).obj.ToDouble();
-                                    double lyis = lydm[i, 5].obj.ToDouble();
-                                    double lyuid = lydm[i, 7].obj.ToDouble();
-                                    double lypid = lydm[i, 9].obj.ToDouble();
-                                    TNumber lyds = lydm[i, 8];
-                                    RectangleF rect = canv.GetAbsoluteCoords((int)lytpid, (float)lyx, (float)lyy, (float)lyw, (float)lyh);
+                                    double templateId = regionMatrix[i, 0].obj.ToDouble() - 1;
+                                    double shapeX = (regionMatrix[i, 1] * koeff).obj.ToDouble(),
+                                        shapeY = (regionMatrix[i, 2] * koeff).obj.ToDouble(),
+                                        shapeWidth = (regionMatrix[i, 3] * koeff).obj.ToDouble(),
+                                        shapeHeight = (regionMatrix[i, 4] * koeff).obj.ToDouble();
+                                    double isSelected = regionMatrix[i, 5].obj.ToDouble();
+                                    double uniqueId = regionMatrix[i, 7].obj.ToDouble();
+                                    double parentId = regionMatrix[i, 9].obj.ToDouble();
+                                    TNumber values = regionMatrix[i, 8];
+                                    RectangleF rect = canv.GetAbsoluteCoords((int)templateId, (float)shapeX, (float)shapeY, (float)shapeWidth, (float)shapeHeight);
                                     Primitive prim = new Primitive(rect.X, rect.Y, rect.Width, rect.Height);
-                                    prim.TemplateId = (int)lytpid;
-                                    prim.LayoutId = (int)lylid;
-                                    prim.UniqueId = (int)lyuid;
-                                    if (lyds.obj is TMatrix)
+                                    prim.TemplateId = (int)templateId;
+                                    prim.LayoutId = (int)layoutId;
+                                    prim.UniqueId = (int)uniqueId;
+                                    if (values.obj is TMatrix)
                                     {
                                         prim.Values = new List<double>();
-                                        for (int j = 0; j < ((TMatrix)lyds.obj).unit.GetLength(0); j++)
-                                            prim.Values.Add(((TMatrix)lyds.obj).unit[j, 0].obj.ToDouble());
+                                        for (int j = 0; j < ((TMatrix)values.obj).unit.GetLength(0); j++)
+                                            prim.Values.Add(((TMatrix)values.obj).unit[j, 0].obj.ToDouble());
                                     }
                                     else
                                         prim.Values = new List<double>(new double[1]);
-                                    prim.ParentId = (long)lypid;
+                                    prim.ParentId = (long)parentId;
                                     canv.Primitives.Add(prim);
-                                    if (lyis != 0)
+                                    if (isSelected != 0)
                                         canv.CurrentShape = prim;
                                 }
                             }
@@ -470,7 +470,7 @@ namespace TalviMex.Control
                             terms.Add(new Term(1.ToString(), TermType.Number, 0));
                             terms.Add(new Term(10.ToString(), TermType.Number, 0));
                             // This is one row of 10 columns, so the arity is 10 + 2 = 12.
-                            terms.Add(new Term(Functions.Mat, TermType.Operator, 2 * 6));
+                            terms.Add(new Term(Functions.Mat, TermType.Operator, 10 + 2));
                             store.AddDefinition(template.Shape.Variable, terms.ToArray(), new Term[] { });
                         }
                         template.Shape.Compile(primitive, store);
@@ -499,7 +499,7 @@ namespace TalviMex.Control
                         List<Term> terms = primitive.ToTerms(this, store);
                         terms.Add(new Term(1.ToString(), TermType.Number, 0));
                         terms.Add(new Term(10.ToString(), TermType.Number, 0));
-                        terms.Add(new Term(Functions.Mat, TermType.Operator, 2 * 6));
+                        terms.Add(new Term(Functions.Mat, TermType.Operator, 10 + 2));
                         store.AppendDefinition(template.Shape.Variable, terms.ToArray(), new Term[] { });
                     }
                     template.Shape.Compile(primitive, store);
@@ -507,7 +507,7 @@ namespace TalviMex.Control
         }
 
         #region Plot helpers
-        private bool PlotEsception(Exception ex, Term[] newIMG, bool is3D)
+        private bool PlotException(Exception ex, Term[] newIMG, bool is3D)
         {
             if (ex.InnerException != null)
             {
@@ -659,7 +659,7 @@ namespace TalviMex.Control
                         {
                             // A scalar size sets a square default size. Zero or a negative value
                             // leaves the size at 0.
-                            float size = (float)((BaseEntry)(TDouble)sizeCalc.obj).ToDouble();
+                            float size = (float)sizeCalc.obj.ToDouble();
                             if (size > 0)
                             {
                                 defaultSizeWidth = size;

@@ -82,37 +82,33 @@ namespace TalviMex.Control
 
             // TemplateId 0 is written as 1, so the number is one-based.
             terms.Add(new Term((TemplateId + 1).ToString(), TermType.Number, 0));
-            int op = 1;
-            DrawingCanvas vp = region.GetCanvas();
-            PointF vrp = vp.GetRelativeCoords(this);
+            DrawingCanvas canvas = region.GetCanvas();
+            PointF relativeCoords = canvas.GetRelativeCoords(this);
 
-            float[] vsup = new float[] { vrp.X, vrp.Y, Bounds.Width, Bounds.Height };
-            for (int i = 0; i < vsup.Length; i++)
+            float[] coords = new float[] { relativeCoords.X, relativeCoords.Y, Bounds.Width, Bounds.Height };
+            for (int i = 0; i < coords.Length; i++)
             {
-                float f = (float)vsup[i];
-                string ss = MathMethods.LongNumber(System.Math.Round(f, 5));
+                string number = MathMethods.LongNumber(System.Math.Round(coords[i], 5));
                 // With a dependent layout, each value is multiplied by the layout's value, divided
                 // by DefaultScale and simplified. For example, 50 with a layout value of 2 and
                 // DefaultScale 100 gives 1.
                 if (!String.IsNullOrEmpty(region.selectedDependedLayout))
                 {
-                    List<Term> lis = new List<Term>();
-                    lis.Add(new Term(ss, TermType.Number, 0));
-                    lis.AddRange(region.Layouts[LayoutId].obj.ToTerms());
-                    lis.Add(new Term("*", TermType.Operator, 2));
-                    lis.Add(new Term(MathMethods.LongNumber(vp.DefaultScale), TermType.Number, 0));
-                    lis.Add(new Term("/", TermType.Operator, 2));
-                    terms.AddRange(Decision.SymbolicCalculation(lis.ToArray(), ref store));
-                    op += lis.Count;
+                    List<Term> scaled = new List<Term>();
+                    scaled.Add(new Term(number, TermType.Number, 0));
+                    scaled.AddRange(region.Layouts[LayoutId].obj.ToTerms());
+                    scaled.Add(new Term("*", TermType.Operator, 2));
+                    scaled.Add(new Term(MathMethods.LongNumber(canvas.DefaultScale), TermType.Number, 0));
+                    scaled.Add(new Term("/", TermType.Operator, 2));
+                    terms.AddRange(Decision.SymbolicCalculation(scaled.ToArray(), ref store));
                 }
                 else
                 {
-                    terms.Add(new Term(ss, TermType.Number, 0));
-                    ++op;
+                    terms.Add(new Term(number, TermType.Number, 0));
                 }
             }
 
-            terms.Add(new Term(((this == vp.CurrentShape) ? 1 : 0).ToString(), TermType.Number, 0));            
+            terms.Add(new Term(((this == canvas.CurrentShape) ? 1 : 0).ToString(), TermType.Number, 0));            
             terms.Add(new Term(LayoutId.ToString(), TermType.Number, 0));
             terms.Add(new Term(UniqueId.ToString(), TermType.Number, 0));
 
@@ -120,15 +116,15 @@ namespace TalviMex.Control
             // parameter's default and a value beyond the last parameter is left out. Each value
             // is multiplied by its units, and the results are packed into a Params.Count by 1
             // matrix.
-            ShapeTemplate template = vp.TemplateById(TemplateId);
+            ShapeTemplate template = canvas.TemplateById(TemplateId);
             if (Values.Count > 0 && template.Shape.Params.Count > 0)
             {
                 int j = 0;
-                foreach (KeyValuePair<string, ParamValue> de in template.Shape.Params)
+                foreach (KeyValuePair<string, ParamValue> param in template.Shape.Params)
                 {
-                    terms.Add(new Term(MathMethods.LongNumber(j < Values.Count ? Values[j] : de.Value.ToDouble()), TermType.Number, 0));
+                    terms.Add(new Term(MathMethods.LongNumber(j < Values.Count ? Values[j] : param.Value.ToDouble()), TermType.Number, 0));
                     j++;
-                    terms.AddRange(de.Value.Units.ToTerms());
+                    terms.AddRange(param.Value.Units.ToTerms());
                     terms.Add(new Term("*", TermType.Operator, 2));
                 }
                 terms.Add(new Term(j.ToString(), TermType.Number, 0));

@@ -29,7 +29,7 @@ namespace TalviMex.Control
 			/// </summary>
 			public float GetProperty(string title, out int unitSelectedIndex)
 			{
-				ShapeProperties.ShapeProperty shapeProperty;
+				ShapeProperty shapeProperty;
 
 				if (this.props.TryGetValue(title, out shapeProperty))
 				{
@@ -68,7 +68,7 @@ namespace TalviMex.Control
 				// right-aligned against the form's current client width. The height reserves one
 				// more 24-pixel row plus the buttons.
 				base.ClientSize = new Size(365, (this.y + this.btnOk.Height) + 16 + ydist);
-				this.props.Add(title, new ShapeProperties.ShapeProperty(initTerms, this, title, (float)tNumber.obj.ToDouble(), this.y, customParam, selIndx));
+				this.props.Add(title, new ShapeProperty(initTerms, this, title, (float)tNumber.obj.ToDouble(), this.y, customParam, selIndx));
 				this.y += ydist;
 				this.btnCancel.Location = new Point(base.ClientSize.Width - this.btnCancel.Width - 10, this.y + 6);
 				this.btnOk.Location = new Point(this.btnCancel.Left - this.btnOk.Width - 10, this.y + 6);
@@ -89,7 +89,7 @@ namespace TalviMex.Control
 				{
 					List<Term> terms = new List<Term>();
 
-					terms.Add(new Term(MathMethods.LongNumber((double) value), TermType.Constant, 0));
+					terms.Add(new Term(MathMethods.LongNumber(value), TermType.Constant, 0));
 					terms.AddRange(initTerms.ToTerms());
 					terms.Add(new Term("*", TermType.Operator, 2));
 
@@ -99,11 +99,11 @@ namespace TalviMex.Control
 						terms.Add(new Term("/", TermType.Operator, 2));
 					}
 
-					TalviMex.Math.Store store = new TalviMex.Math.Store();
+					Store store = new Store();
 					return Decision.NumericCalculation(terms.ToArray(), ref store);
 				}
 				else
-					return new TNumber((double) value, 1.0);
+					return new TNumber(value, 1.0);
 			}
 
 			/// <summary>
@@ -127,7 +127,7 @@ namespace TalviMex.Control
 						terms.Add(new Term("*", TermType.Operator, 2));
 					}
 
-					TalviMex.Math.Store store = new TalviMex.Math.Store();
+					Store store = new Store();
 					return (float) Decision.NumericCalculation(terms.ToArray(), ref store).obj.ToDouble();
 				}
 				else
@@ -196,7 +196,7 @@ namespace TalviMex.Control
 			private Button btnOk;
 			private Button btnCancel;
 
-			private Dictionary<string, ShapeProperties.ShapeProperty> props = new Dictionary<string, ShapeProperties.ShapeProperty>();
+			private Dictionary<string, ShapeProperty> props = new Dictionary<string, ShapeProperty>();
 
 			private class ShapeProperty
 			{
@@ -207,13 +207,13 @@ namespace TalviMex.Control
 					
 					this.lbl.Text = title;
 					// Shown rounded to five decimals.
-					this.tb.Text = MathMethods.LongNumber(System.Math.Round((double) value, 5)).Replace(',', GlobalParams.DecimalSymbol).Replace('.', GlobalParams.DecimalSymbol);
+					this.tb.Text = MathMethods.LongNumber(System.Math.Round(value, 5)).Replace(',', GlobalParams.DecimalSymbol).Replace('.', GlobalParams.DecimalSymbol);
 					this.lbl.Location = new Point(10, y + 2);
 					this.lbl.Size = new Size(165, this.lbl.Height);
 
 					if (initTerms != Constants.One)
 					{
-						this.possibleUnits = ShapeProperties.ShapeProperty.GetListOfUnits(initTerms);
+						this.possibleUnits = GetListOfUnits(initTerms);
 						
 						foreach (MItem item in this.possibleUnits)
 						{
