@@ -82,20 +82,13 @@ namespace ImageRegionPlugin
 			// branch.
 			if (Path.GetExtension(FileName).Equals(".svg") || Path.GetExtension(FileName).Equals(".svgz"))
 			{
-				try
-				{
-					// An SVG load or render failure is passed on to the caller, which shows it. The
-					// picture stays the blank one from Initialize.
-					svgWindow.Source = FileName;
-					svgWindow.Resize(Size.Width, Size.Height);
-					svgRenderer.Render(svgWindow.Document as SvgDocument);
-					image = svgRenderer.RasterImage;
-					imageType = EnImageType.itSvg;
-				}
-				catch
-				{
-					throw;
-				}
+				// An SVG load or render failure is passed on to the caller, which shows it. The
+				// picture stays the blank one from Initialize.
+				svgWindow.Source = FileName;
+				svgWindow.Resize(Size.Width, Size.Height);
+				svgRenderer.Render(svgWindow.Document as SvgDocument);
+				image = svgRenderer.RasterImage;
+				imageType = EnImageType.itSvg;
 			}
 			else
 			{

@@ -95,10 +95,10 @@ namespace ImageRegionPlugin
 
             // The menu caption is Russian when the interface language is RUS and English
             // otherwise.
-            MenuButton gi = new MenuButton(GlobalParams.CurLang3Letter == "RUS" ? "Образ" : "Image", InsertImageRegionHolder);
-            gi.Behavior = MenuButtonBehavior.NotPatchParseQueue;
+            MenuButton imageButton = new MenuButton(GlobalParams.CurLang3Letter == "RUS" ? "Образ" : "Image", InsertImageRegionHolder);
+            imageButton.Behavior = MenuButtonBehavior.NotPatchParseQueue;
 
-            menuButtons = new MenuButton[] { gi};
+            menuButtons = new MenuButton[] { imageButton};
 
         }
 
