@@ -61,10 +61,9 @@ namespace PdfFileType
                 // PDF page size is pageModel.Size times 0.75, so page sizes in 1/96-inch units
                 // become points at 72 per inch; a 1123 x 794 landscape page gives 842.25 x 595.5
                 // points.
-                double dpi = 0.75d;
+                double pointsPerPixel = 0.75d;
 
-                System.Drawing.Size size =  pageModel.Size;
-                using (Bitmap image = new Bitmap(size.Width * mult, pageModel.Size.Height * mult))
+                using (Bitmap image = new Bitmap(pageModel.Size.Width * mult, pageModel.Size.Height * mult))
                 {
                     using (Graphics graphics = Graphics.FromImage(image))
                     {
@@ -85,8 +84,8 @@ namespace PdfFileType
 
                     PdfPage page = doc.AddPage();
                     page.Orientation = (pageModel.Orientation == PageOrientation.Landscape) ? PdfSharp.PageOrientation.Landscape : PdfSharp.PageOrientation.Portrait;
-                    page.Width = new XUnit(pageModel.Size.Width * dpi);
-                    page.Height = new XUnit(pageModel.Size.Height * dpi);
+                    page.Width = new XUnit(pageModel.Size.Width * pointsPerPixel);
+                    page.Height = new XUnit(pageModel.Size.Height * pointsPerPixel);
                     using (XGraphics gfx = XGraphics.FromPdfPage(page))
                     {
                         // The bitmap is stretched to the full PDF page, margins included, since
@@ -113,8 +112,8 @@ namespace PdfFileType
             // handlers.
             if (context.Extension == ".pdf")
             {
-                PrintPdf PdfWriter = new PrintPdf(stream, enumerator, context.PageModel);
-                Exporting<PrintPdf> ex = new Exporting<PrintPdf>(new Font(FontFamily.GenericMonospace, 10), PdfWriter);
+                PrintPdf pdfWriter = new PrintPdf(stream, enumerator, context.PageModel);
+                Exporting<PrintPdf> ex = new Exporting<PrintPdf>(new Font(FontFamily.GenericMonospace, 10), pdfWriter);
                 ex.QuickExport(new ExportContext(((ActionContext)context).FileName, 0, enumerator, context.PageModel, context.PagesOptions));
                 return true;
             }
