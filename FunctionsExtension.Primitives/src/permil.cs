@@ -13,9 +13,8 @@ namespace FunctionsExtension.Primitives
         // This function will give basic information to TalviMex. DO NOT CHANGE NAME!
         public static TermInfo GetTermInfos()
         {
-            TermInfo result = new TermInfo(TalviMexFunctionName, TermType.Function, TalviMexDescription, FunctionSections.Unknown, true,
+            return new TermInfo(TalviMexFunctionName, TermType.Function, TalviMexDescription, FunctionSections.Unknown, true,
                     new ArgumentInfo(ArgumentSections.Multiple));
-            return result;
         }
 
         public static bool IsSupport(Term root)

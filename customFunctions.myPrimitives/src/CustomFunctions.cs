@@ -908,7 +908,6 @@ namespace customFunctions.myPrimitives
 		public static Term[] UppercaseString(Term[] variable, Store context)
 		{
 			List<Term> exp = new List<Term>();
-			Term[] new_exp;
 			// Walks backwards and inserts at the front, which keeps the original postfix order.
 			// This mirrors LowercaseString, with the same rule that only quoted Number terms
 			// change.
@@ -919,8 +918,7 @@ namespace customFunctions.myPrimitives
 					exp.Insert(0, variable[i]);
 				}
 			}
-			new_exp = Decision.Preprocessing(exp.ToArray(), ref context);
-			return new_exp;
+			return Decision.Preprocessing(exp.ToArray(), ref context);
 		}
 	}//end strtoupper class
 }
