@@ -685,13 +685,13 @@ namespace TalviMex.Control
                         int fieldsNumber = Convert.ToInt32(paramMass[paramMass.Length - 1][0].Text);
                         for (int j = 0; j < paramMass.Length - 2; j += fieldsNumber)
                         {
-                            TNumber num1 = 0;
+                            TNumber value = 0;
                             if (fieldsNumber > 1)
-                                num1 = Decision.NumericCalculation(paramMass[j + 1], ref store);
-                            TNumber num2 = 1;
+                                value = Decision.NumericCalculation(paramMass[j + 1], ref store);
+                            TNumber unitFactor = 1;
                             if (fieldsNumber > 2)
-                                num2 = Decision.NumericCalculation(paramMass[j + 2], ref store);
-                            item.Params.Add(paramMass[j][0].Text.Replace("\"", ""), new ParamValue(num1, num1.obj.Units * num2.obj.Units));
+                                unitFactor = Decision.NumericCalculation(paramMass[j + 2], ref store);
+                            item.Params.Add(paramMass[j][0].Text.Replace("\"", ""), new ParamValue(value, value.obj.Units * unitFactor.obj.Units));
                         }
                     }
                     if (innerTemplate.Length > 8)
