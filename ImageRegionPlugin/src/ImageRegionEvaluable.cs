@@ -123,11 +123,11 @@ namespace ImageRegionPlugin
 						if (image != null)
 						{
 							// A bitmap is cropped or padded to the new size, not stretched.
-							var oldI = image;
+							var oldImage = image;
 							image = new Bitmap(Size.Width,Size.Height);
 							using (Graphics g = Graphics.FromImage(image))
-								g.DrawImage(oldI,new Point(0,0));
-							oldI.Dispose();
+								g.DrawImage(oldImage,new Point(0,0));
+							oldImage.Dispose();
 						}
 						break;
 					case EnImageType.itSvg:
